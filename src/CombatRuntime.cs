@@ -92,7 +92,7 @@ namespace Calvario.RoundsRpgMod
         private const float BaseArmRotationDegreesPerSecond = 540f;
         private const float SwordThrustDamageMultiplier = 1.25f;
 
-        internal static void ConfigureSword(Player player, WarriorSwordStyle? style)
+        internal static void ConfigureSword(Player player, WarriorSwordStyle? style = null)
         {
             if (!player) return;
             var gun = FindGun(player);
