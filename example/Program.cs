@@ -90,7 +90,7 @@ namespace Example
                 case "screen":
                     foreach (GUI.Drawn drawn in GUI.LastRepaint)
                         Console.WriteLine(drawn.Kind + " [" + drawn.Rect + "]" + (drawn.Enabled ? "" : " (disabled)")
-                            + (drawn.Kind == "Texture" ? " " + drawn.Color : "") + (drawn.Text.Length > 0 ? " \"" + drawn.Text.Replace("\n", "\\n") + "\"" : ""));
+                            + (drawn.Kind == "Texture" || drawn.Color != Color.white ? " " + drawn.Color : "") + (drawn.Text.Length > 0 ? " \"" + drawn.Text.Replace("\n", "\\n") + "\"" : ""));
                     Console.WriteLine("(" + GUI.LastRepaint.Count + " drawn)");
                     break;
                 case "click":
