@@ -163,8 +163,9 @@ namespace Example
                     break;
                 case "block":
                     Block block = P(w[1]).data.block;
+                    float since = block.sinceBlock;
                     block.TryBlock();
-                    Console.WriteLine("player " + w[1] + " presses block: " + (block.sinceBlock == 0f ? "blocks" : "nothing (on cooldown)"));
+                    Console.WriteLine("player " + w[1] + " presses block: " + (since > 0f && block.sinceBlock == 0f ? "blocks" : "nothing") + (block.IsOnCD() ? " (on cooldown)" : ""));
                     break;
                 case "reset":
                     P(w[1]).FullReset();

@@ -699,8 +699,9 @@ namespace Calvario.RoundsRpgMod
             Block bulwark = player.GetComponent<Block>();
             // Bulwark adds block healing of 2.5% of every later max-health gain, matching the 2.5%
             // of max health it takes at purchase. With max health going from 100 to 110, healing
-            // rises by 0.25.
-            if (bulwark && GetProgress(player.playerID).GetLevel(
+            // rises by 0.25. Gains replayed by Reapply before the bulwark's own level are already in
+            // its 2.5%, so they add nothing while its healing is not yet granted.
+            if (bulwark && bulwark.healing > 0f && GetProgress(player.playerID).GetLevel(
                     UpgradeTree.General, "defense_bulwark") > 0)
                 bulwark.healing += added * 0.025f;
             // Current health rises by the same amount as the maximum, so a player at 60/100 given
