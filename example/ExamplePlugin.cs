@@ -19,7 +19,11 @@ namespace Example
             bool knight = RpgContentApi.RegisterClassLocalized(KnightClassId,
                 "Рыцарь", "Оружие ROUNDS и тяжёлые латы.", "Начинает с +25% максимального здоровья.",
                 "Knight", "The ROUNDS weapon and heavy plate.", "Starts with +25% max health.",
-                player => player.data.maxHealth *= 1.25f);
+                player =>
+                {
+                    player.data.maxHealth *= 1.25f;
+                    player.data.healthHandler.Heal(player.data.maxHealth);
+                });
             bool bulwark = RpgContentApi.RegisterClassNodeLocalized(KnightClassId, "knight_plate",
                 "Латы", "−10% скорости передвижения и +2 к блоку лечения за уровень.",
                 "Plate", "−10% movement speed and +2 block healing per level.",

@@ -276,7 +276,8 @@ namespace Example
                 + ", stun " + N(player.GetComponent<StunHandler>().RemainingStun) + " s");
             string levels = string.Join(", ", UpgradeCatalog.General.Concat(UpgradeCatalog.ForClass(progress.SelectedClass))
                 .Select(node => (node, level: progress.GetLevel(node.Tree, node.Id))).Where(n => n.level > 0).Select(n => n.node.Id + " " + n.level));
-            Console.WriteLine("  rpg: class " + progress.SelectedClass + ", points " + progress.Points
+            Console.WriteLine("  rpg: class " + (progress.SelectedClass == PlayerClass.None ? "none" : Localization.ClassTitle(PlayerClasses.Find(progress.SelectedClass)))
+                + ", points " + progress.Points
                 + (progress.SelectedClass == PlayerClass.Warrior ? ", sword " + progress.SwordStyle + (progress.WarriorSubclassChosen ? " (subclass)" : "") : "")
                 + (progress.SelectedClass == PlayerClass.Mage ? ", element " + progress.SelectedElement : "")
                 + ", levels: " + (levels.Length > 0 ? levels : "none"));
