@@ -187,6 +187,8 @@ namespace Example
                             + " damage " + N(bullet.GetComponent<ProjectileHit>().damage) + " colour " + bullet.GetComponent<ProjectileHit>().projectileColor);
                     Console.WriteLine("picking: " + string.Join(", ", SkillTreeRuntime.PlayersStillPicking) + (CardChoice.instance.IsPicking ? " (CardChoice.IsPicking)" : "")
                         + "; playing: " + GameManager.instance.isPlaying);
+                    Console.WriteLine("room \"" + PhotonNetwork.CurrentRoom.Name + "\" properties: "
+                        + string.Join(", ", PhotonNetwork.CurrentRoom.CustomProperties.Select(pair => pair.Key + " = " + pair.Value)));
                     break;
                 default:
                     Console.WriteLine("? unknown command " + w[0]);

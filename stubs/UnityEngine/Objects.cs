@@ -43,7 +43,12 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => this && _activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => _activeSelf = value;
+        public void SetActive(bool value)
+        {
+            _activeSelf = value;
+            // Deactivating a GameObject stops the coroutines of the behaviours on it and under it.
+            if (!value) Engine.coroutines.RemoveAll(c => c.owner && !c.owner.gameObject.activeInHierarchy);
+        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
