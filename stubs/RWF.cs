@@ -48,6 +48,7 @@ namespace RWF.GameModes
         public void StartGame()
         {
             if (GameManager.instance.isPlaying) return;
+            StopAllCoroutines();
             StartCoroutine(DoStartGame());
         }
 

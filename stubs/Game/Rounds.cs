@@ -79,8 +79,13 @@ public class GM_ArmsRace : MonoBehaviour
 {
     public int round;
 
+    /// <summary>A new game replaces a start that is still running.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StartGame() => StartCoroutine(DoStartGame());
+    public void StartGame()
+    {
+        StopAllCoroutines();
+        StartCoroutine(DoStartGame());
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetMatch()
