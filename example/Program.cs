@@ -263,7 +263,7 @@ namespace Example
             PlayerProgress progress = SkillTreeRuntime.GetProgress(player.playerID);
             Console.WriteLine("player " + player.playerID + " (team " + player.teamID + ", actor " + data.view.OwnerActorNr + (data.view.IsMine ? ", mine" : "") + ")"
                 + ": health " + N(data.health) + "/" + N(data.maxHealth) + (data.dead ? " DEAD" : "") + ", respawns " + stats.remainingRespawns + "/" + stats.respawns
-                + ", position " + (Vector2)player.transform.position + ", velocity " + player.GetComponent<Rigidbody2D>().velocity);
+                + ", position " + (Vector2)player.transform.position + ", velocity " + player.GetComponent<Rigidbody2D>().velocity + ", aim " + (Vector2)data.aimDirection);
             Console.WriteLine("  gun: damage " + N(gun.damage) + ", attackSpeed " + N(gun.attackSpeed) + ", recoil " + N(gun.recoil) + ", bodyRecoil " + N(gun.bodyRecoil)
                 + ", projectiles " + gun.numberOfProjectiles + ", reflects " + gun.reflects + ", colour " + gun.projectileColor
                 + ", ammo " + ammo.currentAmmo + "/" + ammo.maxAmmo + " (reload " + N(ammo.reloadTime * ammo.reloadTimeMultiplier) + " s)"

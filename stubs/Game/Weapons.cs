@@ -3,6 +3,7 @@
 // on its path (not its owner's) and bounces off the arena's walls at x and y = ±20.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -153,7 +154,8 @@ public class MoveTransform : MonoBehaviour
         Vector2 from = transform.position;
         Vector2 to = from + (Vector2)velocity * Time.deltaTime;
         float radius = 0.15f * Mathf.Abs(transform.localScale.x);
-        foreach (Player target in PlayerManager.instance ? PlayerManager.instance.players.ToArray() : new Player[0])
+        foreach (Player target in (PlayerManager.instance ? PlayerManager.instance.players.ToArray() : new Player[0])
+            .OrderBy(p => p ? ((Vector2)p.transform.position - from).sqrMagnitude : 0f))
         {
             CircleCollider2D body = target ? target.GetComponent<CircleCollider2D>() : null;
             if (!body || !hit || target == hit.ownPlayer || target.data.dead) continue;
