@@ -35,7 +35,6 @@ namespace UnityEngine
             _pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -300,7 +299,7 @@ namespace UnityEngine
         private sealed class Group
         {
             internal Rect rect;
-            internal bool horizontal, scroll;
+            internal bool horizontal;
             internal float cursor, height;
             internal int ordinal, flexible;
             internal float fixedWidth;
@@ -403,7 +402,7 @@ namespace UnityEngine
             float height = Option(options, "expandHeight") == 1f ? Math.Max(0f, parent.rect.height - parent.cursor) : Option(options, "height") ?? 200f;
             Rect view = Next(null, height, false);
             GUI.BeginScrollView(view, scrollPosition, view);
-            Groups.Push(new Group { rect = new Rect(0f, 0f, view.width - 16f, height), scroll = true, ordinal = _ordinal++ });
+            Groups.Push(new Group { rect = new Rect(0f, 0f, view.width - 16f, height), ordinal = _ordinal++ });
             return scrollPosition;
         }
 
