@@ -24,7 +24,7 @@ namespace Example
                     player.data.maxHealth *= 1.25f;
                     player.data.healthHandler.Heal(player.data.maxHealth);
                 });
-            bool bulwark = RpgContentApi.RegisterClassNodeLocalized(KnightClassId, "knight_plate",
+            bool plate = RpgContentApi.RegisterClassNodeLocalized(KnightClassId, "knight_plate",
                 "Латы", "−10% скорости передвижения и +2 к блоку лечения за уровень.",
                 "Plate", "−10% movement speed and +2 block healing per level.",
                 2, 3, UpgradeCategory.Defense, 0, 0,
@@ -33,12 +33,11 @@ namespace Example
                     player.GetComponent<CharacterStatModifiers>().movementSpeed *= 0.9f;
                     player.data.block.healing += 2f;
                     Logger.LogInfo("Plate level " + level + " applied to player " + player.playerID);
-                },
-                runtimeMultiplier: level => 1f + 0.1f * level);
+                });
             bool sprint = RpgContentApi.RegisterGeneralNode("example_sprint", "Sprint", "+10% movement speed per level.",
                 1, 3, UpgradeCategory.Mobility, 260, 60,
                 (player, level) => player.GetComponent<CharacterStatModifiers>().movementSpeed *= 1.1f);
-            Logger.LogInfo("Registered the knight class: " + knight + ", its plate node: " + bulwark + ", the sprint node: " + sprint);
+            Logger.LogInfo("Registered the knight class: " + knight + ", its plate node: " + plate + ", the sprint node: " + sprint);
         }
     }
 }

@@ -135,7 +135,9 @@ namespace Example
                     Console.WriteLine("round won by team " + string.Join(", ", winners));
                     break;
                 case "choose":
-                    RWF.RoundEndHandler.OnGameOverChoose(rest);
+                    if (_gameMode == Rwf) RWF.RoundEndHandler.OnGameOverChoose(rest);
+                    else if (rest == "REMATCH") ArmsRace.ResetMatch();
+                    else Console.WriteLine("? Arms Race's game-over choice is REMATCH");
                     break;
                 case "shoot":
                     Player shooter = P(w[1]);

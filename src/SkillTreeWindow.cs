@@ -849,7 +849,7 @@ namespace Calvario.RoundsRpgMod
                 case UpgradeEffect.ShooterRate: return Localization.Text("Сейчас: частота выстрелов ", "Current: fire rate ") + SignedPercent(FasterBonus(0.88f, level));
                 case UpgradeEffect.ShooterMagazine: return Localization.Text("Сейчас: магазин +", "Current: magazine +") + (level * 2) + Localization.Text(" патрона", " rounds");
                 case UpgradeEffect.ShooterBurst: return Localization.Text("Сейчас: +", "Current: +") + level + Localization.Text(" снаряд(а) за выстрел", " projectile(s) per shot");
-                case UpgradeEffect.ShooterReload: return Localization.Text("Сейчас: время перезарядки ", "Current: reload time ") + SignedPercent(-CompoundBonus(0.85f, level));
+                case UpgradeEffect.ShooterReload: return Localization.Text("Сейчас: время перезарядки ", "Current: reload time ") + SignedPercent(CompoundBonus(0.85f, level));
                 case UpgradeEffect.MagePower: return Localization.Text("Сейчас: урон магии ", "Current: magic damage ") + SignedPercent(CompoundBonus(1.15f, level));
                 case UpgradeEffect.MageDuration: return Localization.Text("Сейчас: длительность эффектов ", "Current: effect duration ") + SignedPercent(CompoundBonus(1.2f, level));
                 case UpgradeEffect.MageControl: return Localization.Text("Сейчас: радиус областных эффектов ", "Current: area effect radius ") + SignedPercent(CompoundBonus(1.2f, level));

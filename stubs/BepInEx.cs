@@ -29,16 +29,13 @@ namespace BepInEx
     {
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { DependencyGUID = guid; Flags = flags; }
+        public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInProcess : Attribute
     {
-        public string ProcessName { get; }
-        public BepInProcess(string processName) { ProcessName = processName; }
+        public BepInProcess(string processName) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -71,10 +68,6 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        public string Section { get; internal set; }
-        public string Key { get; internal set; }
-        public T DefaultValue { get; internal set; }
-        public string Description { get; internal set; }
         public T Value { get; set; }
     }
 
@@ -108,7 +101,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Section = section, Key = key, DefaultValue = defaultValue, Description = description, Value = defaultValue };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             if (_stored.TryGetValue((section, key), out string text))
             {
                 try { entry.Value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture); }

@@ -19,7 +19,6 @@ namespace Photon.Realtime
         public string NickName { get; set; }
         public Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
         public bool IsMasterClient => Pun.PhotonNetwork.CurrentRoom?.MasterClientId == ActorNumber;
-        public override string ToString() => "#" + ActorNumber + " " + NickName;
     }
 
     public sealed class Room
@@ -41,7 +40,7 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, AllViaServer }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
@@ -97,8 +96,7 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            bool here = target != RpcTarget.Others && target != RpcTarget.OthersBuffered
-                && (target != RpcTarget.MasterClient || PhotonNetwork.IsMasterClient);
+            bool here = target != RpcTarget.Others;
             if (!PhotonNetwork.OfflineMode)
                 Console.WriteLine("[Photon] RPC " + methodName + "(" + string.Join(", ", parameters.Select(Show)) + ") to " + target + (here ? "" : " (not run on this client)"));
             if (!here) return;

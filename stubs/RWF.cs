@@ -65,19 +65,24 @@ namespace RWF.GameModes
         private IEnumerator DoStartGame()
         {
             List<Player> order = PlayerManager.instance.GetPickOrder(null);
+            foreach (Player player in PlayerManager.instance.players) player.FullReset();
+            PlayerManager.instance.SetPlayersPlaying(false);
             foreach (Player player in order)
                 yield return CardChoice.instance.DoPick(1, player.playerID, PickerType.Player);
             round = 1;
             GameManager.instance.isPlaying = true;
+            PlayerManager.instance.SetPlayersPlaying(true);
             Console.WriteLine("[RWF] the game plays: round 1");
         }
 
         private IEnumerator RoundTransition(int[] winningTeamIDs)
         {
             List<Player> order = PlayerManager.instance.GetPickOrder(winningTeamIDs);
+            PlayerManager.instance.SetPlayersPlaying(false);
             foreach (Player player in order)
                 yield return CardChoice.instance.DoPick(1, player.playerID, PickerType.Player);
             foreach (Player player in PlayerManager.instance.players) player.FullReset();
+            PlayerManager.instance.SetPlayersPlaying(true);
             round++;
             Console.WriteLine("[RWF] round " + round + " starts");
         }

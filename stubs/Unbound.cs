@@ -15,7 +15,6 @@ namespace UnboundLib
         public sealed class MenuEntry
         {
             public string Name;
-            public UnityAction ButtonAction;
             public Action<GameObject> GuiAction;
         }
 
@@ -23,7 +22,7 @@ namespace UnboundLib
 
         public static void RegisterMenu(string name, UnityAction buttonAction, Action<GameObject> guiAction, GameObject parent = null, bool showInPauseMenu = false)
         {
-            Menus.Add(new MenuEntry { Name = name, ButtonAction = buttonAction, GuiAction = guiAction });
+            Menus.Add(new MenuEntry { Name = name, GuiAction = guiAction });
         }
     }
 

@@ -9,14 +9,6 @@ namespace Tests
     /// <summary>Issue 5: projectiles (job 11), warrior (13), shooter (14), mage (15) and the parasite infection (10).</summary>
     public class AttackTests
     {
-        /// <summary>A fresh match with no bullet or acid cloud left from an earlier test.</summary>
-        private static void Start(int players)
-        {
-            foreach (GameObject leftover in Engine.Objects.Where(o => o.GetComponent<MoveTransform>() || o.GetComponent<MageAcidCloud>()).ToList())
-                Object.Destroy(leftover);
-            TestHost.Fresh(players);
-        }
-
         private static Player P(int id) => TestHost.Player(id);
         private static Gun Gun(int id) => P(id).GetComponentInChildren<Gun>();
         private static List<MoveTransform> Bullets() => Engine.Objects.Select(o => o.GetComponent<MoveTransform>()).Where(b => b).ToList();
@@ -58,7 +50,7 @@ namespace Tests
         [Fact]
         public void ProjectileNodesMakeBulletsFasterLargerBouncingAndHoming()
         {
-            Start(2);
+            TestHost.Fresh(2);
             Buy(0, UpgradeTree.General, "attack_power", "attack_projectile_speed", "attack_projectile_size", "attack_speed", "attack_bounce",
                 "attack_damage_size", "attack_cooldown_size", "attack_rapid_fire", "attack_homing", "attack_bounce_mastery");
             Player enemy = P(1);
@@ -90,7 +82,7 @@ namespace Tests
         [Fact]
         public void WarriorSwingsItsSwordInsteadOfShooting()
         {
-            Start(4);
+            TestHost.Fresh(4);
             SkillTreeRuntime.ReceiveClassChoice(0, PlayerClass.Warrior);
             Player enemy = P(1), aside = P(2), mate = P(3);
             Gun gun = Gun(0);
@@ -136,7 +128,7 @@ namespace Tests
         [Fact]
         public void WarriorSubclassesChopHarderDownwardAndDashFromTheShield()
         {
-            Start(3);
+            TestHost.Fresh(3);
             SkillTreeRuntime.ReceiveClassChoice(0, PlayerClass.Warrior);
             Buy(0, UpgradeTree.Class, "warrior_subclass_heavy", "warrior_heavy_size", "warrior_heavy_damage", "warrior_heavy_overhead");
             SkillTreeRuntime.ReceiveClassChoice(1, PlayerClass.Warrior);
@@ -164,7 +156,7 @@ namespace Tests
         [Fact]
         public void ShooterBurstSpreadsOver14DegreesWithALargerMagazineAndFasterReload()
         {
-            Start(2);
+            TestHost.Fresh(2);
             SkillTreeRuntime.ReceiveClassChoice(0, PlayerClass.Shooter);
             Buy(0, UpgradeTree.Class, "shooter_magazine", "shooter_burst", "shooter_burst", "shooter_reload");
             GunAmmo ammo = Gun(0).GetComponent<GunAmmo>();
@@ -188,7 +180,7 @@ namespace Tests
         [Fact]
         public void MageBulletsCarryTheElementScaledByPowerDurationAndArea()
         {
-            Start(3);
+            TestHost.Fresh(3);
             SkillTreeRuntime.ReceiveClassChoice(0, PlayerClass.Mage);
             Buy(0, UpgradeTree.Class, "mage_power", "mage_duration", "mage_control");
             Player target = P(1), bystander = P(2);
@@ -231,7 +223,7 @@ namespace Tests
         [Fact]
         public void ParasiteInfectsWhatABulletOrASwordHitsFor4Seconds()
         {
-            Start(3);
+            TestHost.Fresh(3);
             SkillTreeRuntime.ReceiveClassChoice(2, PlayerClass.Warrior);
             foreach (int id in new[] { 0, 2 })
                 Buy(id, UpgradeTree.General, "health_growth", "health_lifesteal", "health_lifesteal_damage", "health_lifesteal_reserve", "health_parasite");
@@ -260,7 +252,7 @@ namespace Tests
         [Fact]
         public void SpreadTurnsEachProjectileOnceAcrossTheWholeAngle()
         {
-            Start(1);
+            TestHost.Fresh(1);
             var bullets = new List<MoveTransform>();
             for (int index = 0; index < 5; index++)
             {
@@ -280,7 +272,7 @@ namespace Tests
         [Fact]
         public void StatusEffectsMergeOnePerCasterAndElement()
         {
-            Start(3);
+            TestHost.Fresh(3);
             Player target = P(1);
             MageStatusController status = MageStatusController.For(target);
             // Fire from player 0 twice: one effect, the stronger tick, the shorter interval, the later end.
@@ -296,7 +288,7 @@ namespace Tests
         [Fact]
         public void ExplosionFallsOffToTwoThirdsAtItsEdgeAndSparesTheCastersTeam()
         {
-            Start(6);
+            TestHost.Fresh(6);
             P(5).teamID = 0;
             Place(0, 0f, 0.3f);
             Place(1, 0f, 0f);
@@ -312,7 +304,7 @@ namespace Tests
         [Fact]
         public void MeleePathIsBlockedBySolidCollidersOfOthers()
         {
-            Start(3);
+            TestHost.Fresh(3);
             Player attacker = P(0), target = P(1), other = P(2);
             Place(1, 3f, 0f);
             bool Clear() => CombatRuntime.HasClearMeleePath(attacker, target, Vector2.zero, new Vector2(3f, 0f));
@@ -332,7 +324,7 @@ namespace Tests
         [Fact]
         public void SwingHitsInsideTheReachAndTheArcWidenedByTheTargetsRadius()
         {
-            Start(5);
+            TestHost.Fresh(5);
             SkillTreeRuntime.ReceiveClassChoice(0, PlayerClass.Warrior);
             P(0).data.aimDirection = Vector3.right;
             void Polar(int id, float degrees, float distance) =>
@@ -349,7 +341,7 @@ namespace Tests
         [Fact]
         public void BounceMasteryAddsFourFifthsOfTheFirstDamageEachBounce()
         {
-            Start(1);
+            TestHost.Fresh(1);
             var bullet = new GameObject("Bullet");
             ProjectileHit hit = bullet.AddComponent<ProjectileHit>();
             hit.damage = 50f;

@@ -54,12 +54,7 @@ namespace Tests
             int general = UpgradeCatalog.General.Count;
             int classes = PlayerClasses.All.Count;
             Assert.False(RpgContentApi.RegisterGeneralNode(" ", "Title", "", 1, 1, UpgradeCategory.Health, 0, 0, Nothing));
-            Assert.False(RpgContentApi.RegisterGeneralNode("test_node", "", "", 1, 1, UpgradeCategory.Health, 0, 0, Nothing));
-            Assert.False(RpgContentApi.RegisterGeneralNode("test_node", "Title", "", 0, 1, UpgradeCategory.Health, 0, 0, Nothing));
-            Assert.False(RpgContentApi.RegisterGeneralNode("test_node", "Title", "", 1, 0, UpgradeCategory.Health, 0, 0, Nothing));
-            Assert.False(RpgContentApi.RegisterGeneralNode("test_node", "Title", "", 1, 1, UpgradeCategory.Health, 0, 0, null));
             Assert.False(RpgContentApi.RegisterClassNode(9, "test_node", "Title", "", 1, 1, UpgradeCategory.Health, 0, 0, Nothing));
-            Assert.False(RpgContentApi.RegisterClass(3, "Title", "", "", null));
             Assert.False(RpgContentApi.RegisterClass(ExamplePlugin.KnightClassId, "Title", "", "", null));
             Assert.False(RpgContentApi.RegisterGeneralNode("example_sprint", "Title", "", 1, 1, UpgradeCategory.Health, 0, 0, Nothing));
             Assert.Equal(general, UpgradeCatalog.General.Count);

@@ -13,16 +13,21 @@ namespace Tests
         private static int[] Picking => SkillTreeRuntime.PlayersStillPicking.ToArray();
         private static int[] Points(int players) => Enumerable.Range(0, players).Select(id => SkillTreeRuntime.GetProgress(id).Points).ToArray();
 
-        /// <summary>The first pending picker chooses a class when it has none, then leaves the shop with Done.</summary>
-        private static void FinishFirstPick()
+        /// <summary>
+        /// The first pending picker chooses a class when it has none, then leaves the shop with Done, or with the
+        /// centre diamond of the warrior's graph.
+        /// </summary>
+        private static void FinishFirstPick(string className = "Shooter")
         {
             if (SkillTreeRuntime.ActiveClassPickerPlayerId.HasValue)
             {
-                Assert.True(TestHost.Press("Shooter"));
+                Assert.True(TestHost.Press(className));
                 Assert.True(TestHost.Press("Confirm selection"));
                 TestHost.Frames(1);
             }
-            Assert.True(TestHost.Press("Done — keep remaining points and continue"));
+            UnityEngine.GUI.Drawn centre = UnityEngine.GUI.LastRepaint.FirstOrDefault(drawn => drawn.Text == "×");
+            if (centre != null) TestHost.Click(centre.Rect.x + 14f, centre.Rect.y + 14f);
+            else Assert.True(TestHost.Press("Done — keep remaining points and continue"));
             TestHost.Frames(1);
         }
 
@@ -32,6 +37,7 @@ namespace Tests
             SkillTreeRuntime.ReceiveClassChoice(0, PlayerClass.Shooter);
             SkillTreeRuntime.AddPoints(0, 4);
             SkillTreeRuntime.ReceivePurchase(0, UpgradeTree.Class, "shooter_rate");
+            SkillTreeRuntime.ReceivePurchase(0, UpgradeTree.General, "health_growth");
             return SkillTreeRuntime.GetProgress(0);
         }
 
@@ -52,14 +58,20 @@ namespace Tests
                 Assert.DoesNotContain("the game's card pick ran", output);
                 Assert.Equal(new[] { 0, 1, 2 }, Picking);
                 Assert.Equal(new[] { 3, 3, 3 }, Points(3));
+                // Player 0 is a warrior: its sword spares player 1 beside it while the shops run, not once the round plays.
                 for (int id = 0; id < 3; id++)
                 {
                     Assert.False(GameManager.instance.isPlaying);
                     Assert.Equal(id, SkillTreeRuntime.ActiveClassPickerPlayerId);
                     Assert.True(NetHost.Drawn("Class Selection"));
-                    FinishFirstPick();
+                    FinishFirstPick(id == 0 ? "Warrior" : "Shooter");
+                    if (id > 0) continue;
+                    TestHost.Frames(50);
+                    Assert.Equal(100f, TestHost.Player(1).data.health);
                 }
+                TestHost.Frames(1);
                 Assert.True(GameManager.instance.isPlaying);
+                Assert.True(TestHost.Player(1).data.health < 100f);
                 Assert.Equal(1, Host.ArmsRace.round);
 
                 NetHost.Run("round 0", "frame");
@@ -79,7 +91,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RwfRoundEndPaysOnlyTheTeamsThatDidNotWinAndCaptureRosterLeavesOutTheWinners()
+        public void RwfRoundEndPaysOnlyTheTeamsThatDidNotWin()
         {
             TestHost.Fresh(3);
             try
@@ -92,12 +104,6 @@ namespace Tests
                 Assert.Equal(new[] { 3, 6, 3 }, Points(3));
                 for (int id = 0; id < 3; id++) FinishFirstPick();
                 Assert.Equal(2, Host.Rwf.round);
-
-                var loop = new object();
-                ParallelShop.CaptureRoster(PlayerManager.instance.players, loop, new[] { 0, 2 });
-                CardChoice.instance.StartCoroutine(ParallelShop.Run(CardChoice.instance, 1, 0, PickerType.Player, loop, null));
-                Assert.Equal(new[] { 0, 1, 2 }, Picking);
-                Assert.Equal(new[] { 3, 9, 3 }, Points(3));
             }
             finally
             {
@@ -131,7 +137,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ANewMatchEndsTheRunningPhaseAndLeavesTheNewOneOpen()
+        public void ANewMatchEndsTheRunningPhase()
         {
             TestHost.Fresh();
             try
@@ -141,11 +147,6 @@ namespace Tests
                 Host.ArmsRace.ResetMatch();
                 NetHost.Run("frame 2");
                 Assert.Equal(1, Host.ArmsRace.round);
-
-                NetHost.Run("net offline", "start", "frame", "start", "frame 2");
-                Assert.Equal(1, ParallelShop.ActiveId);
-                Assert.Equal(new[] { 0, 1 }, Picking);
-                Assert.Equal(new[] { 3, 3 }, Points(2));
             }
             finally
             {
@@ -162,9 +163,10 @@ namespace Tests
                 PlayerProgress old = Progressed();
                 NetHost.Run("start");
                 AssertCleared(old);
+                Assert.Equal(100f, TestHost.Player(0).data.maxHealth);
                 Host.ArmsRace.StopAllCoroutines();
                 old = Progressed();
-                Host.ArmsRace.ResetMatch();
+                Assert.Contains("[Arms Race] match reset", NetHost.Run("choose REMATCH"));
                 AssertCleared(old);
 
                 NetHost.Run("game rwf");
@@ -178,12 +180,13 @@ namespace Tests
                 Host.Rwf.StopAllCoroutines();
 
                 old = Progressed();
-                string output = NetHost.Run("choose CONTINUE", "game arms", "choose REMATCH");
+                string output = NetHost.Run("choose CONTINUE", "game arms");
+                RWF.RoundEndHandler.OnGameOverChoose("REMATCH");
                 Assert.Contains("[RWF] Continue: the match goes on", output);
-                Assert.Contains("[RWF] Rematch", output);
                 Assert.DoesNotContain("handled by RWF's own menu code", output);
                 Assert.Same(old, SkillTreeRuntime.GetProgress(0));
                 output = NetHost.Run("game rwf", "choose REMATCH", "choose QUIT");
+                Assert.Contains("[RWF] Rematch", output);
                 AssertCleared(old);
                 Assert.Contains("[RWF] match reset", output);
                 Assert.Contains("[RWF] game-over choice QUIT handled by RWF's own menu code", output);

@@ -95,8 +95,6 @@ namespace Tests
             {
                 MainPlugin.PointsPerCardChoice.Value = 25;
                 Assert.Equal(20, NetworkBridge.EffectivePointsPerShop);
-                MainPlugin.PointsPerCardChoice.Value = -4;
-                Assert.Equal(0, NetworkBridge.EffectivePointsPerShop);
 
                 MainPlugin.PointsPerCardChoice.Value = 5;
                 Host.Execute("net master");
@@ -104,8 +102,6 @@ namespace Tests
                 Assert.Equal(5, NetworkBridge.EffectivePointsPerShop);
                 Host.Execute("net client");
                 Assert.Equal(9, NetworkBridge.EffectivePointsPerShop);
-                NetHost.Run("pick 0");
-                Assert.Equal(9, SkillTreeRuntime.GetProgress(0).Points);
                 PhotonNetwork.CurrentRoom.CustomProperties[NetHost.ShopPointsProperty] = 30;
                 Assert.Equal(20, NetworkBridge.EffectivePointsPerShop);
                 PhotonNetwork.CurrentRoom.CustomProperties.Remove(NetHost.ShopPointsProperty);

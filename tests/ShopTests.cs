@@ -127,6 +127,9 @@ namespace Tests
             TestHost.Fresh();
             PickClass("Shooter");
             Assert.False(GUI.LastRepaint.Single(d => d.Text == "Buy\n3 pts").Enabled);
+            SkillTreeRuntime.ReceivePurchase(0, UpgradeTree.Class, "shooter_reload");
+            TestHost.Frames(1);
+            Assert.True(Drawn("Current: reload time -15%"));
 
             TestHost.Fresh();
             PlayerProgress mage = PickClass("Mage");

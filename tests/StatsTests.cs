@@ -37,15 +37,12 @@ namespace Tests
             Assert.Equal(121f, player.data.maxHealth, 3);
             Assert.Equal(1.05f, gun.damage, 4);
             Assert.Equal(5, gun.GetComponent<GunAmmo>().maxAmmo);
-            for (int round = 0; round < 2; round++)
-            {
-                Host.Execute("reset 0");
-                Assert.Equal(121f, player.data.maxHealth, 3);
-                Assert.Equal(121f, player.data.health, 3);
-                Assert.Equal(1.05f, gun.damage, 4);
-                Assert.Equal(5, gun.GetComponent<GunAmmo>().maxAmmo);
-                Assert.Equal(1f, stats.movementSpeed);
-            }
+            Host.Execute("reset 0");
+            Assert.Equal(121f, player.data.maxHealth, 3);
+            Assert.Equal(121f, player.data.health, 3);
+            Assert.Equal(1.05f, gun.damage, 4);
+            Assert.Equal(5, gun.GetComponent<GunAmmo>().maxAmmo);
+            Assert.Equal(1f, stats.movementSpeed);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Calvario.RoundsRpgMod;
 using Example;
@@ -13,7 +14,7 @@ namespace Tests
 {
     /// <summary>
     /// Loads the plug-ins once through the example host (patches install once a process) and gives each test
-    /// a fresh match: players, network state and settings back to their defaults.
+    /// a fresh match: players, network state and settings back to their defaults, no bullet or acid cloud left.
     /// </summary>
     internal static class TestHost
     {
@@ -27,6 +28,8 @@ namespace Tests
                 Host.Start();
                 _started = true;
             }
+            foreach (GameObject leftover in Engine.Objects.Where(o => o.GetComponent<MoveTransform>() || o.GetComponent<MageAcidCloud>()).ToList())
+                UnityEngine.Object.Destroy(leftover);
             MainPlugin.InterfaceLanguage.Value = "en";
             MainPlugin.PointsPerCardChoice.Value = 3;
             Host.Execute("net offline");

@@ -138,7 +138,7 @@ public class DamageOverTime : MonoBehaviour
 
 public class BlockTrigger : MonoBehaviour
 {
-    public enum BlockTriggerType { Default, None, ShieldCharge, Echo, Empower }
+    public enum BlockTriggerType { Default }
 }
 
 public class Block : MonoBehaviour
@@ -197,7 +197,6 @@ public class CharacterStatModifiers : MonoBehaviour
     private CharacterData data;
     public float movementSpeed, jump, regen, lifeSteal, secondsToTakeDamageOver, slow;
     public int respawns, remainingRespawns;
-    public int updates;
 
     private void Awake() => data = GetComponent<CharacterData>();
 
@@ -214,8 +213,8 @@ public class CharacterStatModifiers : MonoBehaviour
         respawns = 0;
     }
 
-    /// <summary>In the game this pushes the stats to the movement; the stand-in counts the calls.</summary>
-    public void WasUpdated() => updates++;
+    /// <summary>In the game this pushes the stats to the movement; the stand-in's movement reads them directly.</summary>
+    public void WasUpdated() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetSlow() => slow;
@@ -311,5 +310,11 @@ public class PlayerManager : MonoBehaviour
         sprite.AddComponent<SpriteRenderer>();
         players.Add(player);
         return player;
+    }
+
+    /// <summary>The game's players stop playing for the picks between rounds and play again with the round.</summary>
+    public void SetPlayersPlaying(bool playing)
+    {
+        foreach (Player player in players) player.data.isPlaying = playing;
     }
 }

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum PickerType { Team, Player }
+public enum PickerType { Player }
 
 public class CardChoice : MonoBehaviour
 {
@@ -54,17 +54,15 @@ public class CardChoice : MonoBehaviour
 public class CardChoiceVisuals : MonoBehaviour
 {
     public static CardChoiceVisuals instance;
-    public bool isShowing;
     private void Awake() => instance = this;
-    public void Hide() => isShowing = false;
+    public void Hide() { }
 }
 
 public class UIHandler : MonoBehaviour
 {
     public static UIHandler instance;
-    public bool showingPicker;
     private void Awake() => instance = this;
-    public void StopShowPicker() => showingPicker = false;
+    public void StopShowPicker() { }
 }
 
 public class GameManager : MonoBehaviour
@@ -100,19 +98,24 @@ public class GM_ArmsRace : MonoBehaviour
     private IEnumerator DoStartGame()
     {
         GameManager.instance.isPlaying = false;
+        foreach (Player player in PlayerManager.instance.players) player.FullReset();
+        PlayerManager.instance.SetPlayersPlaying(false);
         foreach (Player player in PlayerManager.instance.players)
             yield return CardChoice.instance.DoPick(1, player.playerID, PickerType.Player);
         round = 1;
         GameManager.instance.isPlaying = true;
+        PlayerManager.instance.SetPlayersPlaying(true);
         Console.WriteLine("[Arms Race] the game plays: round 1");
     }
 
     private IEnumerator RoundTransition(int winningTeamID, int losingTeamID)
     {
         List<Player> players = PlayerManager.instance.players.Where(player => player.teamID != winningTeamID).ToList();
+        PlayerManager.instance.SetPlayersPlaying(false);
         foreach (Player player in players)
             yield return CardChoice.instance.DoPick(1, player.playerID, PickerType.Player);
         foreach (Player player in PlayerManager.instance.players) player.FullReset();
+        PlayerManager.instance.SetPlayersPlaying(true);
         round++;
         Console.WriteLine("[Arms Race] round " + round + " starts");
     }

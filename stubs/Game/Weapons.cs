@@ -11,7 +11,7 @@ public class Gun : MonoBehaviour
 {
     public const float ArenaHalfSize = 20f;
     public Player player;
-    public float damage, attackSpeed, recoil, bodyRecoil, projectileSpeed;
+    public float damage, attackSpeed, recoil, bodyRecoil;
     public int numberOfProjectiles, reflects;
     public Color projectileColor;
     public float sinceAttack = 10f;
@@ -25,7 +25,6 @@ public class Gun : MonoBehaviour
         attackSpeed = 0.3f;
         recoil = 1f;
         bodyRecoil = 1f;
-        projectileSpeed = 1f;
         numberOfProjectiles = 1;
         reflects = 0;
         projectileColor = Color.white;
@@ -63,7 +62,7 @@ public class Gun : MonoBehaviour
             hit.damage = 55f * damage * damageM;
             hit.ownPlayer = player;
             hit.ownWeapon = gameObject;
-            bullet.AddComponent<MoveTransform>().velocity = aim * (30f * projectileSpeed);
+            bullet.AddComponent<MoveTransform>().velocity = aim * 30f;
             bullet.AddComponent<RayHitReflect>();
             ApplyProjectileStats(bullet, numberOfProjectiles, damageM, 0f);
             BulletInit(bullet, numberOfProjectiles, damageM, 0f, useAmmo && index == 0);
@@ -117,7 +116,7 @@ public class GunAmmo : MonoBehaviour
     }
 }
 
-public enum HasToReturn { canContinue, hasToReturn, hasToReturnNow }
+public enum HasToReturn { canContinue, hasToReturn }
 
 public class HitInfo
 {

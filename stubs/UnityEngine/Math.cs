@@ -40,7 +40,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
@@ -113,7 +112,6 @@ namespace UnityEngine
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Floor(float f) => (float)Math.Floor(f);
@@ -166,9 +164,9 @@ namespace UnityEngine
     }
 
     public enum ForceMode2D { Force, Impulse }
-    public enum FocusType { Keyboard, Passive }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FocusType { Passive }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
     public enum TextureFormat { RGBA32 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear }
 }

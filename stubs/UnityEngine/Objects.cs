@@ -40,8 +40,6 @@ namespace UnityEngine
             Engine.objects.Add(this);
         }
 
-        public GameObject gameObject => this;
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => this && _activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value)
         {
@@ -289,16 +287,6 @@ namespace UnityEngine
             if (obj is MonoBehaviour owner) coroutines.RemoveAll(c => c.owner == owner);
             obj.destroyed = true;
             if (obj is Component component && !(obj is Transform)) component.gameObject.components.Remove(component);
-        }
-
-        /// <summary>Destroys every object and restarts time, for a fresh scene.</summary>
-        public static void Clear()
-        {
-            foreach (GameObject gameObject in objects.ToArray()) DestroyNow(gameObject);
-            coroutines.Clear();
-            PendingDestroys.Clear();
-            Started.Clear();
-            Time.time = Time.unscaledTime = 0f;
         }
     }
 }
