@@ -533,8 +533,8 @@ namespace Calvario.RoundsRpgMod
             {
                 DotEffect effect = _effects[i];
                 // Expiry is checked before the dead check, so effects still run out while the
-                // target is dead.
-                if (UnityEngine.Time.time >= effect.Expires)
+                // target is dead. A live target first takes the ticks still due before expiry.
+                if (UnityEngine.Time.time >= effect.Expires && (effect.NextTick >= effect.Expires || _target.data.dead || !_target.data.healthHandler))
                 {
                     _effects.RemoveAt(i);
                     continue;
@@ -793,7 +793,10 @@ namespace Calvario.RoundsRpgMod
             Shader shader = Shader.Find("Sprites/Default");
             if (shader)
             {
-                line.material = new Material(shader);
+                Material material = new Material(shader);
+                line.material = material;
+                // The material goes with the marker.
+                UnityEngine.Object.Destroy(material, duration);
             }
             // The ring is shifted 0.08 toward negative z, and sortingOrder 11 sets its draw order.
             center.z -= 0.08f;
