@@ -1,871 +1,138 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
-using ExitGames.Client.Photon;
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using TMPro;
+using System;
+using System.Reflection;
 using UnityEngine;
-using UnityEngine.UI;
 using UnboundLib;
-using UnboundLib.Cards;
-using UnboundLib.Utils.UI;
 
 namespace Calvario.RoundsRpgMod
 {
-    /// <summary>
-    /// Russian text is stored on the node, class and element objects. English comes from an
-    /// explicit English field first, then these tables, and otherwise falls back to the Russian
-    /// text.
-    /// </summary>
-    internal static class Localization
+    [BepInDependency("com.willis.rounds.unbound", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("io.olavim.rounds.rwf", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInPlugin("com.calvario.roundsrpg", "Skill tree rpg", "0.6.12")]
+    [BepInProcess("Rounds.exe")]
+    public sealed class MainPlugin : BaseUnityPlugin
     {
-        internal sealed class LanguageOption
+        public const string PluginGuid = "com.calvario.roundsrpg";
+        public const string ModName = "Skill tree rpg";
+        public const string Version = "0.6.12";
+
+        internal static MainPlugin Instance { get; private set; }
+        internal static BepInEx.Logging.ManualLogSource PluginLogger { get; private set; }
+        internal static ConfigEntry<int> PointsPerCardChoice { get; private set; }
+        internal static ConfigEntry<string> InterfaceLanguage { get; private set; }
+
+        private void Awake()
         {
-            internal string Code { get; }
-            internal string DisplayName { get; }
-
-            internal LanguageOption(string code, string displayName)
-            {
-                Code = code;
-                DisplayName = displayName;
-            }
-        }
-
-        private static readonly List<LanguageOption> SupportedLanguageList =
-            new List<LanguageOption>
-            {
-                new LanguageOption("en", "English"),
-                new LanguageOption("ru", "Russian")
-            };
-
-        internal static IReadOnlyList<LanguageOption> Languages => SupportedLanguageList;
-        /// <summary>
-        /// Until the config entry is bound, the language is English.
-        /// </summary>
-        internal static string LanguageCode => MainPlugin.InterfaceLanguage == null
-            ? "en"
-            : MainPlugin.InterfaceLanguage.Value;
-        /// <summary>
-        /// An unknown stored code shows as the first entry, English. IsEnglish and IsRussian are
-        /// then both false, and Text returns the English string.
-        /// </summary>
-        internal static LanguageOption SelectedLanguage => FindLanguage(LanguageCode) ?? SupportedLanguageList[0];
-        internal static bool IsEnglish => LanguageCode == "en";
-        internal static bool IsRussian => LanguageCode == "ru";
-        /// <summary>
-        /// The Russian argument comes first.
-        /// </summary>
-        internal static string Text(string russian, string english) => IsRussian ? russian : english;
-
-        internal static LanguageOption FindLanguage(string code)
-        {
-            for (int i = 0; i < SupportedLanguageList.Count; i++)
-            {
-                // The match is case-insensitive, but SetLanguage stores the listed code. That
-                // keeps the exact comparisons in IsEnglish and IsRussian working.
-                if (string.Equals(SupportedLanguageList[i].Code, code, StringComparison.OrdinalIgnoreCase))
-                {
-                    return SupportedLanguageList[i];
-                }
-            }
-            return null;
-        }
-
-        internal static void SetLanguage(string code)
-        {
-            ConfigEntry<string> entry = MainPlugin.InterfaceLanguage;
-            LanguageOption language = FindLanguage(code);
-            // Unknown codes, or a config that isn't bound, leave the setting unchanged.
-            if (entry == null || language == null)
-            {
-                return;
-            }
-
-            entry.Value = language.Code;
-            // The config is saved to disk only when the plugin instance exists.
-            if (MainPlugin.Instance)
-            {
-                MainPlugin.Instance.Config.Save();
-            }
-        }
-
-        private static readonly Dictionary<string, string> EnglishNodeTitles =
-            new Dictionary<string, string>
-            {
-                ["health_growth"] = "Toughness",
-                ["health_lifesteal"] = "Bloodletting",
-                ["health_lifesteal_damage"] = "Hunting Thirst",
-                ["health_lifesteal_reserve"] = "Blood Reserve",
-                ["health_parasite"] = "Parasite",
-                ["health_regen"] = "Recovery",
-                ["health_regen_health"] = "Vitality",
-                ["health_regen_reserve"] = "Healthy Reserve",
-                ["health_standing_regen"] = "Stillness",
-                ["health_extra_life"] = "Extra life",
-                ["attack_power"] = "Damage +5%",
-                ["attack_projectile_speed"] = "Bullet Speed +10%",
-                ["attack_projectile_size"] = "Attack Size +10%",
-                ["attack_speed"] = "Fire Rate +10%",
-                ["attack_bounce"] = "Bounce +1",
-                ["attack_damage_size"] = "Damage and Size",
-                ["attack_cooldown_size"] = "Size and Cooldown",
-                ["attack_rapid_fire"] = "Barrage",
-                ["attack_homing"] = "Homing",
-                ["attack_bounce_mastery"] = "Bounce Master",
-                ["defense_armor"] = "Defense",
-                ["defense_block_duration"] = "Extended Shield",
-                ["defense_block"] = "Fast Shield",
-                ["defense_evade"] = "Evasion",
-                ["defense_resistance"] = "Damage Reduction",
-                ["defense_block_health"] = "Hardened Shield",
-                ["defense_evade_resistance"] = "Evasive Defense",
-                ["defense_bulwark"] = "Restorative Shield",
-                ["defense_damage_over_time"] = "Delayed Damage",
-                ["defense_aegis"] = "Extra shield",
-                ["mobility_speed"] = "Mobility",
-                ["mobility_jump"] = "Jump",
-                ["mobility_agility"] = "Agility",
-                ["mobility_double_jump"] = "Double Jump",
-                ["mobility_dash"] = "Swift Dash",
-                ["warrior_core_damage"] = "Sword Damage +5%",
-                ["warrior_core_sword_size"] = "Sword Size +5%",
-                ["warrior_core_rotation"] = "Mouse Follow +10%",
-                ["warrior_common_damage"] = "Sword Damage +10%",
-                ["warrior_common_movement"] = "Movement Speed +5%",
-                ["warrior_lunge"] = "Lunge",
-                ["warrior_slow"] = "Slow Target",
-                ["warrior_subclass_short"] = "Short Sword",
-                ["warrior_short_attack"] = "Attack Rate +10%",
-                ["warrior_short_movement"] = "Run Speed +10%",
-                ["warrior_short_dash"] = "Shield Dash",
-                ["warrior_subclass_standard"] = "Standard Sword",
-                ["warrior_standard_size"] = "Sword Size +5%",
-                ["warrior_standard_attack"] = "Attack Rate +5%",
-                ["warrior_standard_damage"] = "Sword Damage +10%",
-                ["warrior_subclass_heavy"] = "Large Sword",
-                ["warrior_heavy_size"] = "Sword Size +10%",
-                ["warrior_heavy_damage"] = "Sword Damage +20%",
-                ["warrior_heavy_overhead"] = "Overhead Swing",
-                ["shooter_rate"] = "Quick Trigger",
-                ["shooter_magazine"] = "Extended Magazine",
-                ["shooter_burst"] = "Burst Fire",
-                ["shooter_reload"] = "Quick Reload",
-                ["mage_power"] = "Elemental Power",
-                ["mage_duration"] = "Echo Duration",
-                ["mage_control"] = "Area of Effect"
-            };
-
-        private static readonly Dictionary<string, string> EnglishNodeDescriptions =
-            new Dictionary<string, string>
-            {
-                ["health_growth"] = "+10% max health per level.",
-                ["health_lifesteal"] = "Steal 15% of damage dealt as health per level.",
-                ["health_lifesteal_damage"] = "+7.5% life steal and +2.5% damage per level.",
-                ["health_lifesteal_reserve"] = "+7.5% life steal and +5% max health per level.",
-                ["health_parasite"] = "Hits infect the target and deal damage over 4 seconds. +20% health, +50% life steal and +10% damage.",
-                ["health_regen"] = "Regenerate 0.5% max health per second per level.",
-                ["health_regen_health"] = "+20% max health per level.",
-                ["health_regen_reserve"] = "+0.3% regeneration per second and +5% max health per level.",
-                ["health_standing_regen"] = "Regeneration doubles while standing still. +30% max health and +5% regeneration per second.",
-                ["health_extra_life"] = "Permanent upgrade: +1 extra respawn each round. This purchase is not consumed when used.",
-                ["attack_power"] = "+5% damage per level.",
-                ["attack_projectile_speed"] = "Projectiles fly 10% faster per level.",
-                ["attack_projectile_size"] = "Projectile size and hitbox increase by 10% per level.",
-                ["attack_speed"] = "The weapon attacks 10% more often per level.",
-                ["attack_bounce"] = "+1 projectile bounce per level.",
-                ["attack_damage_size"] = "+5% damage and +5% attack size per level.",
-                ["attack_cooldown_size"] = "Attack cooldown is 5% shorter and attack size 5% larger per level.",
-                ["attack_rapid_fire"] = "Special: fire rate +1000%, +12 ammo and −50% damage.",
-                ["attack_homing"] = "Special: projectiles seek the nearest enemy and deal +15% damage.",
-                ["attack_bounce_mastery"] = "Unique: +5 bounces, +10% damage and +80% base damage per bounce.",
-                ["defense_armor"] = "Damage received is reduced by 4% per level.",
-                ["defense_block_duration"] = "Shield action lasts 0.1 seconds longer per level.",
-                ["defense_block"] = "Shield cooldown is 5% shorter per level.",
-                ["defense_evade"] = "Chance to completely dodge a hit increases by 2% per level.",
-                ["defense_resistance"] = "Damage received is reduced by an additional 8% per level.",
-                ["defense_block_health"] = "Shield cooldown is 2.5% shorter and max health is 5% higher per level.",
-                ["defense_evade_resistance"] = "Dodge chance +1% and damage received −4% per level.",
-                ["defense_bulwark"] = "Special: blocking restores 2.5% max health, lasts 0.5 seconds longer and recharges 10% faster.",
-                ["defense_damage_over_time"] = "Damage received is spread over 4 seconds. Blocking does not cancel the remaining ticks.",
-                ["defense_aegis"] = "Special: gain a separate second shield charge with its own recharge.",
-                ["mobility_speed"] = "+5% movement speed per level.",
-                ["mobility_jump"] = "+8% jump height per level.",
-                ["mobility_agility"] = "+8% movement speed per level.",
-                ["mobility_double_jump"] = "Special: gain one extra mid-air jump.",
-                ["mobility_dash"] = "Special: +25% movement speed and one extra jump.",
-                ["warrior_core_damage"] = "+5% sword damage per level.",
-                ["warrior_core_sword_size"] = "+5% sword length and hitbox radius per level.",
-                ["warrior_core_rotation"] = "+10% speed at which the sword follows the mouse per level.",
-                ["warrior_common_damage"] = "+10% sword damage per level.",
-                ["warrior_common_movement"] = "+5% movement speed per level.",
-                ["warrior_lunge"] = "Attack thrusts the blade forward for +65% reach and +25% damage without pushing your character.",
-                ["warrior_slow"] = "Sword hits slow the target by 35% for 1.25 seconds. Another hit refreshes the duration.",
-                ["warrior_subclass_short"] = "+40% attack rate, −30% damage and −40% sword size.",
-                ["warrior_short_attack"] = "+10% sword attack rate per level.",
-                ["warrior_short_movement"] = "+10% movement speed per level.",
-                ["warrior_short_dash"] = "Activating the shield launches you in the direction of the sword.",
-                ["warrior_subclass_standard"] = "+10% sword damage.",
-                ["warrior_standard_size"] = "+5% sword length and hitbox radius per level.",
-                ["warrior_standard_attack"] = "+5% sword attack rate per level.",
-                ["warrior_standard_damage"] = "+10% sword damage per level.",
-                ["warrior_subclass_heavy"] = "+40% damage and sword size, −20% attack rate and −45% sword mouse-follow speed.",
-                ["warrior_heavy_size"] = "+10% sword length and hitbox radius per level.",
-                ["warrior_heavy_damage"] = "+20% sword damage per level.",
-                ["warrior_heavy_overhead"] = "While the sword moves downward, it deals 20% more damage and follows your aim 50% faster.",
-                ["shooter_rate"] = "Fire rate +12% per level.",
-                ["shooter_magazine"] = "+2 rounds per magazine per level.",
-                ["shooter_burst"] = "+1 projectile per shot; requires Extended Magazine.",
-                ["shooter_reload"] = "Reload 15% faster per level.",
-                ["mage_power"] = "+15% damage for magic bullets and effects per level.",
-                ["mage_duration"] = "+20% effect duration per level.",
-                ["mage_control"] = "+20% explosion and acid cloud radius per level."
-            };
-
-        private static readonly Dictionary<MageElement, string> EnglishElementTitles =
-            new Dictionary<MageElement, string>
-            {
-                [MageElement.Fire] = "Fire",
-                [MageElement.Poison] = "Poison",
-                [MageElement.Ice] = "Ice",
-                [MageElement.Explosion] = "Explosion",
-                [MageElement.Stun] = "Stun",
-                [MageElement.AcidCloud] = "Acid Cloud",
-                [MageElement.Parasite] = "Parasite"
-            };
-
-        private static readonly Dictionary<MageElement, string> EnglishElementDescriptions =
-            new Dictionary<MageElement, string>
-            {
-                [MageElement.Fire] = "Sets the target on fire and deals damage over time.",
-                [MageElement.Poison] = "Poisons the target with a series of small hits.",
-                [MageElement.Ice] = "Briefly immobilizes the target.",
-                [MageElement.Explosion] = "Damages players around the point of impact.",
-                [MageElement.Stun] = "Stuns the target briefly.",
-                [MageElement.AcidCloud] = "Leaves a cloud that damages players standing in it.",
-                [MageElement.Parasite] = "Infects the target and deals damage over time."
-            };
-
-        internal static string NodeTitle(UpgradeNode node)
-        {
-            // Null yields an empty string. In Russian, the stored Title is returned as is.
-            if (node == null || IsRussian) return node == null ? string.Empty : node.Title;
-            if (!string.IsNullOrWhiteSpace(node.EnglishTitle)) return node.EnglishTitle;
-            // Nodes with their own ApplyLevel skip the Id table and show their Russian title
-            // unless an English title is set.
-            if (node.ApplyLevel != null) return node.Title;
-            return EnglishNodeTitles.TryGetValue(node.Id, out string title) ? title : node.Title;
-        }
-
-        internal static string NodeDescription(UpgradeNode node)
-        {
-            if (node == null || IsRussian) return node == null ? string.Empty : node.Description;
-            if (!string.IsNullOrWhiteSpace(node.EnglishDescription)) return node.EnglishDescription;
-            // As in NodeTitle, nodes with ApplyLevel never use the Id table.
-            if (node.ApplyLevel != null) return node.Description;
-            return EnglishNodeDescriptions.TryGetValue(node.Id, out string description)
-                ? description
-                : node.Description;
-        }
-
-        internal static string ClassTitle(PlayerClassInfo info)
-        {
-            if (info == null || IsRussian) return info?.Title ?? string.Empty;
-            if (!string.IsNullOrWhiteSpace(info.EnglishTitle)) return info.EnglishTitle;
-            // Classes without an English field use these texts; unlisted ids fall back to the
-            // Russian text.
-            switch (info.Id)
-            {
-                case PlayerClass.Warrior: return "Warrior";
-                case PlayerClass.Shooter: return "Shooter";
-                case PlayerClass.Mage: return "Mage";
-                default: return info.Title;
-            }
-        }
-
-        internal static string ClassWeapon(PlayerClassInfo info)
-        {
-            if (info == null || IsRussian) return info?.Weapon ?? string.Empty;
-            if (!string.IsNullOrWhiteSpace(info.EnglishWeapon)) return info.EnglishWeapon;
-            switch (info.Id)
-            {
-                case PlayerClass.Warrior: return "Sword. Choose the short, standard, or large subclass in the skill tree.";
-                case PlayerClass.Shooter: return "Standard ROUNDS weapon with no starting penalties.";
-                case PlayerClass.Mage: return "Bullets gain the selected elemental effect.";
-                default: return info.Weapon;
-            }
-        }
-
-        internal static string ClassPassive(PlayerClassInfo info)
-        {
-            if (info == null || IsRussian) return info?.Passive ?? string.Empty;
-            if (!string.IsNullOrWhiteSpace(info.EnglishPassive)) return info.EnglishPassive;
-            switch (info.Id)
-            {
-                case PlayerClass.Warrior: return "Choosing one sword subclass locks the other two branches.";
-                case PlayerClass.Shooter: return "The tree improves fire rate, magazine size, burst fire, and reload speed.";
-                case PlayerClass.Mage: return "Choose fire, poison, ice, explosion, stun, or acid cloud.";
-                default: return info.Passive;
-            }
-        }
-
-        internal static string ElementTitle(MageElementInfo element)
-        {
-            if (element == null || IsRussian) return element?.Title ?? string.Empty;
-            // Elements missing from the table keep their Russian title.
-            return EnglishElementTitles.TryGetValue(element.Id, out string title)
-                ? title
-                : element.Title;
-        }
-
-        internal static string ElementDescription(MageElementInfo element)
-        {
-            if (element == null || IsRussian) return element?.Description ?? string.Empty;
-            return EnglishElementDescriptions.TryGetValue(element.Id, out string description)
-                ? description
-                : element.Description;
-        }
-    }
-}
-namespace Calvario.RoundsRpgMod
-{
-    /// <summary>
-    /// Adds the selected element to one projectile. When it hits, the impact is reported for all
-    /// clients.
-    /// </summary>
-    internal sealed class MageProjectileEffectHook : MonoBehaviour
-    {
-        private ProjectileHit _projectileHit;
-        private Player _caster;
-        private MageElement _element;
-        private float _damage;
-        private bool _hasHit;
-
-        /// <summary>
-        /// Registers OnHit with the projectile's hit actions; the damage passed in is what the
-        /// impact carries.
-        /// </summary>
-        internal void Initialize(Player caster, MageElement element, float damage, ProjectileHit projectileHit)
-        {
-            _caster = caster;
-            _element = element;
-            _damage = damage;
-            _projectileHit = projectileHit;
-            if (_projectileHit)
-            {
-                _projectileHit.AddHitActionWithData(OnHit);
-            }
-        }
-
-        private void OnHit(HitInfo info)
-        {
-            // Only the caster's own client reports the impact, so it is sent once rather than once
-            // per client. _hasHit limits a projectile to one impact even if it bounces. It is set
-            // before the target is known, so hitting scenery or the caster also uses it up.
-            if (_hasHit || !_caster || !SkillTreeRuntime.IsLocallyOwned(_caster))
-            {
-                return;
-            }
-
-            _hasHit = true;
-            Player target = info.transform
-                ? info.transform.GetComponentInParent<Player>()
-                : null;
-            // -1 marks a hit that struck no other player. The area elements still act at
-            // info.point.
-            int targetId = target && target != _caster
-                ? target.playerID
-                : -1;
-            SkillTreeRuntime.GetProgress(_caster.playerID);
-            NetworkBridge bridge = CardChoice.instance
-                ? NetworkBridge.Ensure(CardChoice.instance)
-                : null;
-            if (bridge)
-            {
-                // The bridge sends the impact so that every client runs ReceiveImpact. The point
-                // goes out as separate x and y. Power is fixed at 1; duration and area come from
-                // the caster's skill tree.
-                bridge.BroadcastMageImpact(_caster.playerID, targetId, _element,
-                    _damage, 1f, SkillTreeRuntime.GetMageDurationMultiplier(_caster.playerID),
-                    SkillTreeRuntime.GetMageAreaMultiplier(_caster.playerID),
-                    info.point.x, info.point.y);
-            }
-            else
-            {
-                // Without a bridge, the impact is applied only on this client.
-                MageRuntime.ReceiveImpact(_caster.playerID, targetId,
-                    _element, _damage, 1f, SkillTreeRuntime.GetMageDurationMultiplier(_caster.playerID),
-                    SkillTreeRuntime.GetMageAreaMultiplier(_caster.playerID), info.point);
-            }
-        }
-    }
-
-    /// <summary>
-    /// Parasite infection for one projectile. It fires only on an enemy player hit.
-    /// </summary>
-    internal sealed class ParasiteProjectileEffectHook : MonoBehaviour
-    {
-        private ProjectileHit _projectileHit;
-        private Player _caster;
-        private float _damage;
-        private bool _hasHit;
-
-        internal void Initialize(Player caster, float damage, ProjectileHit projectileHit)
-        {
-            _caster = caster;
-            _damage = damage;
-            _projectileHit = projectileHit;
-            if (_projectileHit)
-            {
-                _projectileHit.AddHitActionWithData(OnHit);
-            }
-        }
-
-        private void OnHit(HitInfo info)
-        {
-            if (_hasHit || !_caster || !SkillTreeRuntime.IsLocallyOwned(_caster))
-            {
-                return;
-            }
-
-            Player target = info.transform
-                ? info.transform.GetComponentInParent<Player>()
-                : null;
-            // Scenery, the caster and teammates are ignored without using up the hit, so the
-            // projectile stays armed for a later bounce.
-            if (!target || target == _caster || target.teamID == _caster.teamID)
-            {
-                return;
-            }
-
-            _hasHit = true;
-            MageRuntime.ApplyParasite(_caster, target, _damage, info.point);
-        }
-    }
-
-    /// <summary>
-    /// A per-player list of damage-over-time effects, added to the player the first time For is
-    /// called.
-    /// </summary>
-    internal sealed class MageStatusController : MonoBehaviour
-    {
-        /// <summary>
-        /// Times are in UnityEngine.Time.time seconds.
-        /// </summary>
-        private sealed class DotEffect
-        {
-            internal MageElement Element;
-            internal int CasterId;
-            internal float DamagePerTick;
-            internal float Interval;
-            internal float NextTick;
-            internal float Expires;
-        }
-
-        private readonly List<DotEffect> _effects = new List<DotEffect>();
-        private Player _target;
-
-        internal static MageStatusController For(Player player)
-        {
-            if (!player)
-            {
-                return null;
-            }
-
-            MageStatusController controller = player.GetComponent<MageStatusController>();
-            if (!controller)
-            {
-                controller = player.gameObject.AddComponent<MageStatusController>();
-            }
-
-            // _target is set on every call, so it is valid even before Update has looked it up.
-            controller._target = player;
-            return controller;
-        }
-
-        internal void ApplyDot(int casterId, MageElement element, float damagePerTick, float interval, float duration)
-        {
-            float now = UnityEngine.Time.time;
-            foreach (DotEffect existing in _effects)
-            {
-                // Keeps one entry per caster and element. Reapplying keeps the strongest damage,
-                // the shortest interval and the later expiry. NextTick is left alone, so a fresh
-                // hit does not push back the next tick. Different casters, or different elements
-                // from one caster, stack as separate entries.
-                if (existing.CasterId == casterId && existing.Element == element)
-                {
-                    existing.DamagePerTick = Mathf.Max(existing.DamagePerTick, damagePerTick);
-                    existing.Interval = Mathf.Min(existing.Interval, interval);
-                    existing.Expires = Mathf.Max(existing.Expires, now + duration);
-                    return;
-                }
-            }
-
-            _effects.Add(new DotEffect
-            {
-                CasterId = casterId,
-                Element = element,
-                DamagePerTick = damagePerTick,
-                Interval = interval,
-                NextTick = now + interval,
-                Expires = now + duration
+            Instance = this;
+            PluginLogger = Logger;
+            PointsPerCardChoice = Config.Bind(
+                "Progression", "PointsPerCardChoice", 3,
+                "Очки прокачки за магазин. В сетевой игре используется значение хоста.");
+            InterfaceLanguage = Config.Bind(
+                "Interface", "Language", "en",
+                "Choose the mod interface language from the available list.");
+            Unbound.RegisterMenu(ModName, delegate { }, delegate (GameObject menu) {
+                ModSettingsUI.Build(menu);
             });
+            Logger.LogInfo("Настройки Skill tree rpg зарегистрированы в меню Mods.");
+            InstallGamePatches();
+            Logger.LogInfo("Skill tree rpg загружен. Выбор карт заменён классами и двумя деревьями прокачки.");
+        }
+
+        private void InstallGamePatches()
+        {
+            Harmony harmony = new Harmony(PluginGuid);
+            Type[] primary = { typeof(CardChoiceStartPickPatch), typeof(CardChoiceDoPlayerSelectPatch), typeof(CardChoiceAwakePatch) };
+            foreach (Type type in primary) harmony.CreateClassProcessor(type).Patch();
+            Harmony shopHarmony = new Harmony("com.calvario.roundsrpg.parallel-shop");
+            try
+            {
+                shopHarmony.CreateClassProcessor(typeof(ParallelShopGameModePatch)).Patch();
+                Logger.LogInfo("Обработчики параллельного магазина установлены.");
+            }
+            catch (Exception error)
+            {
+                Logger.LogWarning("Параллельный магазин недоступен. Используется прокачка по очереди. " + error);
+                try { shopHarmony.UnpatchSelf(); } catch (Exception unpatchError) { Logger.LogError(unpatchError); }
+            }
+            foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
+            {
+                if (!type.IsDefined(typeof(HarmonyPatch), false) || Array.IndexOf(primary, type) >= 0 || type == typeof(ParallelShopGameModePatch)) continue;
+                try { harmony.CreateClassProcessor(type).Patch(); }
+                catch (Exception error) { Logger.LogError("Не установлен обработчик " + type.Name + ": " + error); }
+            }
         }
 
         private void Update()
         {
-            if (!_target)
-            {
-                _target = GetComponent<Player>();
-            }
-            // Only the client that owns the target deals the ticks, so each tick lands once even
-            // though every client records the effect. Other clients never prune the list here, but
-            // the merge in ApplyDot keeps it bounded.
-            if (!_target || !_target.data || !SkillTreeRuntime.IsLocallyOwned(_target))
-            {
-                return;
-            }
+            NetworkBridge.EnsureHostShopPoints();
+        }
 
-            for (int i = _effects.Count - 1; i >= 0; i--)
-            {
-                DotEffect effect = _effects[i];
-                // Expiry is checked before the dead check, so effects still run out while the
-                // target is dead. A live target first takes the ticks still due before expiry.
-                if (UnityEngine.Time.time >= effect.Expires && (effect.NextTick >= effect.Expires || _target.data.dead || !_target.data.healthHandler))
-                {
-                    _effects.RemoveAt(i);
-                    continue;
-                }
-                if (_target.data.dead || !_target.data.healthHandler)
-                {
-                    continue;
-                }
-                // Catches up on every tick missed since the last frame, so a long frame still
-                // deals the full count. A tick due at or after Expires is never dealt.
-                while (UnityEngine.Time.time >= effect.NextTick && effect.NextTick < effect.Expires)
-                {
-                    Player caster = SkillTreeRuntime.FindPlayer(effect.CasterId);
-                    // The damage vector points up and its length is the tick amount. The caster is
-                    // looked up by id when each tick fires.
-                    _target.data.healthHandler.CallTakeDamage(
-                        Vector2.up * effect.DamagePerTick,
-                        _target.transform.position,
-                        null,
-                        caster,
-                        true);
-                    effect.NextTick += effect.Interval;
-                }
-            }
+        private void OnGUI()
+        {
+            ClassSelectionWindow.Draw();
+            SkillTreeWindow.Draw();
         }
     }
 
-    /// <summary>
-    /// An acid cloud area. ReceiveImpact creates one on each client, and it destroys itself at
-    /// expiry.
-    /// </summary>
-    internal sealed class MageAcidCloud : MonoBehaviour
+    internal static class ModSettingsUI
     {
-        private int _casterId;
-        private float _damage;
-        private float _radius;
-        private float _nextTick;
-        private float _expires;
-
-        internal static void Spawn(int casterId, Vector2 position, float damage, float radius, float duration)
+        private sealed class LanguageRow
         {
-            GameObject cloud = new GameObject("GPT RPG Acid Cloud");
-            cloud.transform.position = new Vector3(position.x, position.y, 0f);
-            MageAcidCloud controller = cloud.AddComponent<MageAcidCloud>();
-            controller._casterId = casterId;
-            controller._damage = damage;
-            controller._radius = radius;
-            // The first tick comes 0.35 s after landing, then one every 0.6 s, each for 16% of the
-            // hit. Over 3.2 s that is five ticks (0.35 s to 2.75 s), 80% of the hit.
-            controller._nextTick = UnityEngine.Time.time + 0.35f;
-            controller._expires = UnityEngine.Time.time + duration;
-            MageRuntime.DrawAreaMarker(cloud.transform.position, radius,
-                new Color(0.45f, 1f, 0.24f, 0.4f), duration);
+            internal Localization.LanguageOption Option;
+            internal TMPro.TextMeshProUGUI Label;
         }
 
-        private void Update()
+        internal static void Build(GameObject parent)
         {
-            if (UnityEngine.Time.time >= _expires)
+            if (!parent) return;
+            TMPro.TextMeshProUGUI title = null;
+            TMPro.TextMeshProUGUI languageMenuLabel = null;
+            TMPro.TextMeshProUGUI pointsLabel = null;
+            TMPro.TextMeshProUGUI networkNoteLabel = null;
+            var languageRows = new System.Collections.Generic.List<LanguageRow>();
+            UnboundLib.Utils.UI.MenuHandler.CreateText("SKILL TREE RPG OPTIONS", parent, out title);
+            GameObject languageMenu = UnboundLib.Utils.UI.MenuHandler.CreateMenu(LanguageButtonLabel, () =>
             {
-                Destroy(gameObject);
-                return;
-            }
-            if (UnityEngine.Time.time < _nextTick)
+            }, parent, out GameObject languageMenuBody);
+            if (languageMenuBody) languageMenuLabel = languageMenuBody.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            foreach (var language in Localization.Languages)
             {
-                return;
-            }
-            // The next tick is timed from now, not from the previous tick. A late frame therefore
-            // delays all later ticks rather than catching up.
-            _nextTick = UnityEngine.Time.time + 0.6f;
-            Player caster = SkillTreeRuntime.FindPlayer(_casterId);
-            // If the caster can't be found, the cloud keeps its marker but deals no damage until
-            // it expires.
-            if (!caster || !PlayerManager.instance || PlayerManager.instance.players == null)
-            {
-                return;
-            }
-            foreach (Player player in PlayerManager.instance.players)
-            {
-                // Each client damages only the players it owns, so a player in the cloud is hit
-                // once per tick across all clients.
-                if (player && player.data && !player.data.dead && player.teamID != caster.teamID
-                    && player.data.healthHandler && SkillTreeRuntime.IsLocallyOwned(player)
-                    && Vector2.Distance(transform.position, player.transform.position) <= _radius)
+                Localization.LanguageOption selectedLanguage = language;
+                GameObject option = UnboundLib.Utils.UI.MenuHandler.CreateButton(LanguageOptionLabel(selectedLanguage), languageMenu, () =>
                 {
-                    player.data.healthHandler.CallTakeDamage(Vector2.up * (_damage * 0.16f),
-                        transform.position, null, caster, true);
-                }
+                    Localization.SetLanguage(selectedLanguage.Code);
+                    if (title) title.text = "SKILL TREE RPG OPTIONS";
+                    if (languageMenuLabel) languageMenuLabel.text = LanguageButtonLabel;
+                    if (pointsLabel) pointsLabel.text = PointsLabel(NetworkBridge.EffectivePointsPerShop);
+                    if (networkNoteLabel) networkNoteLabel.text = NetworkNoteLabel;
+                    foreach (LanguageRow row in languageRows) if (row.Label) row.Label.text = LanguageOptionLabel(row.Option);
+                });
+                languageRows.Add(new LanguageRow { Option = selectedLanguage, Label = option ? option.GetComponentInChildren<TMPro.TextMeshProUGUI>() : null });
             }
-        }
-    }
-
-    internal static class MageRuntime
-    {
-        /// <summary>
-        /// Skips projectiles that have no ProjectileHit. An existing hook is reused rather than
-        /// adding a second one.
-        /// </summary>
-        internal static void AttachParasite(Player caster, GameObject projectile, float damage)
-        {
-            if (!caster || !projectile)
+            int point = NetworkBridge.EffectivePointsPerShop;
+            bool hostLocked = NetworkBridge.IsShopPointSettingHostLocked;
+            bool initializingSlider = true;
+            GameObject slider = UnboundLib.Utils.UI.MenuHandler.CreateSlider(PointsLabel(point), parent, 42, 0f, 20f, point, value =>
             {
-                return;
-            }
-            ProjectileHit projectileHit = projectile.GetComponent<ProjectileHit>();
-            if (!projectileHit)
-            {
-                return;
-            }
-            ParasiteProjectileEffectHook hook = projectile.GetComponent<ParasiteProjectileEffectHook>();
-            if (!hook)
-            {
-                hook = projectile.AddComponent<ParasiteProjectileEffectHook>();
-            }
-            hook.Initialize(caster, damage, projectileHit);
+                if (initializingSlider || NetworkBridge.IsShopPointSettingHostLocked) return;
+                int selectedPoint = Mathf.Clamp(Mathf.RoundToInt(value), 0, 20);
+                MainPlugin.PointsPerCardChoice.Value = selectedPoint;
+                MainPlugin.Instance.Config.Save();
+                NetworkBridge.PublishHostShopPoints(selectedPoint);
+                if (pointsLabel) pointsLabel.text = PointsLabel(selectedPoint);
+            }, out UnityEngine.UI.Slider settingSlider);
+            initializingSlider = false;
+            if (slider) pointsLabel = slider.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            if (settingSlider) settingSlider.interactable = !hostLocked;
+            UnboundLib.Utils.UI.MenuHandler.CreateText(NetworkNoteLabel, parent, out networkNoteLabel);
         }
 
-        /// <summary>
-        /// Ignores self and teammates before anything is sent.
-        /// </summary>
-        internal static void ApplyParasite(Player caster, Player target, float damage, Vector2 point)
-        {
-            if (!caster || !target || target == caster || target.teamID == caster.teamID)
-            {
-                return;
-            }
-
-            // With a bridge, the parasite is broadcast to all clients; without one, it is applied
-            // only on this client.
-            NetworkBridge bridge = CardChoice.instance
-                ? NetworkBridge.Ensure(CardChoice.instance)
-                : null;
-            if (bridge)
-            {
-                // Parasite always sends power, duration and area as 1, so mage upgrades do not
-                // change it and it lasts a fixed 4 s.
-                bridge.BroadcastMageImpact(caster.playerID, target.playerID,
-                    MageElement.Parasite, damage, 1f, 1f, 1f, point.x, point.y);
-                return;
-            }
-            ReceiveImpact(caster.playerID, target.playerID, MageElement.Parasite,
-                damage, 1f, 1f, 1f, point);
-        }
-
-        internal static void AttachProjectile(Gun gun, GameObject projectile, MageElement element, float damageMultiplier)
-        {
-            ProjectileHit projectileHit = projectile.GetComponent<ProjectileHit>();
-            if (!projectileHit)
-            {
-                return;
-            }
-
-            // Multipliers below 1 are ignored, so the element never lowers projectile damage. The
-            // hook receives the boosted damage.
-            projectileHit.damage *= Mathf.Max(1f, damageMultiplier);
-            MageProjectileEffectHook hook = projectile.GetComponent<MageProjectileEffectHook>();
-            if (!hook)
-            {
-                hook = projectile.AddComponent<MageProjectileEffectHook>();
-            }
-            hook.Initialize(gun.player, element, projectileHit.damage, projectileHit);
-        }
-
-        internal static void SetProjectileColor(Player player, MageElement element)
-        {
-            if (!player)
-            {
-                return;
-            }
-            Color color = ColorFor(element);
-            foreach (Gun gun in player.GetComponentsInChildren<Gun>())
-            {
-                if (gun)
-                {
-                    gun.projectileColor = color;
-                }
-            }
-        }
-
-        internal static Color ColorFor(MageElement element)
-        {
-            switch (element)
-            {
-                case MageElement.Fire: return new Color(1f, 0.3f, 0.08f, 1f);
-                case MageElement.Poison: return new Color(0.35f, 0.95f, 0.18f, 1f);
-                case MageElement.Ice: return new Color(0.3f, 0.8f, 1f, 1f);
-                case MageElement.Explosion: return new Color(1f, 0.65f, 0.12f, 1f);
-                case MageElement.Stun: return new Color(0.8f, 0.35f, 1f, 1f);
-                case MageElement.AcidCloud: return new Color(0.6f, 1f, 0.22f, 1f);
-                // Parasite has no case here and gets white.
-                default: return Color.white;
-            }
-        }
-
-        internal static void ReceiveImpact(int casterId, int targetId, MageElement element, float damage, float power, float duration, float area, Vector2 point)
-        {
-            Player caster = SkillTreeRuntime.FindPlayer(casterId);
-            Player target = SkillTreeRuntime.FindPlayer(targetId);
-            // Negative damage or power is clamped to zero.
-            float scaledDamage = Mathf.Max(0f, damage * power);
-            // Runs on every client. Damage over time is recorded everywhere but ticked only by the
-            // target's owner. Stuns act only on the target's owner. Explosion damage is dealt only
-            // by the caster's client. Markers and clouds appear on every client.
-            switch (element)
-            {
-                case MageElement.Fire:
-                    // At duration 1, fire ticks at 0.5, 1.0 and 1.5 s for 12% each, 36% of the hit
-                    // in total.
-                    ApplyDot(target, casterId, element, scaledDamage * 0.12f, 0.5f, 2f * duration);
-                    break;
-                case MageElement.Poison:
-                    // At duration 1, poison lasts 2.8 s and ticks about six times at 7%, roughly
-                    // 42% of the hit.
-                    ApplyDot(target, casterId, element, scaledDamage * 0.07f, 0.4f, 2.8f * duration);
-                    break;
-                case MageElement.Parasite:
-                    // At duration 1, parasite ticks seven times (0.5 s to 3.5 s) at 4%, 28% of the
-                    // hit.
-                    ApplyDot(target, casterId, element, scaledDamage * 0.04f, 0.5f, 4f * duration);
-                    break;
-                case MageElement.Ice:
-                    // At duration 1, Ice holds for 0.42 s and Stun for 0.82 s. Both scale linearly
-                    // with the duration multiplier.
-                    ApplyStun(target, 0.42f * duration);
-                    break;
-                case MageElement.Stun:
-                    ApplyStun(target, 0.82f * duration);
-                    break;
-                case MageElement.Explosion:
-                    // Only the caster's client deals the blast, so it lands once. The ring is
-                    // drawn on all clients.
-                    if (caster && SkillTreeRuntime.IsLocallyOwned(caster))
-                    {
-                        Explode(caster, point, scaledDamage, 1.65f * area);
-                    }
-                    DrawAreaMarker(new Vector3(point.x, point.y, 0f), 1.65f * area, new Color(1f, 0.54f, 0.13f, 0.8f), 0.25f);
-                    break;
-                case MageElement.AcidCloud:
-                    // At multipliers of 1, the cloud has a radius of 1.85 and lasts 3.2 s.
-                    MageAcidCloud.Spawn(casterId, point, scaledDamage, 1.85f * area, 3.2f * duration);
-                    break;
-            }
-        }
-
-        internal static void DrawAreaMarker(Vector3 center, float radius, Color color, float duration)
-        {
-            GameObject marker = new GameObject("GPT RPG Area Effect");
-            LineRenderer line = marker.AddComponent<LineRenderer>();
-            line.useWorldSpace = true;
-            line.positionCount = 25;
-            line.startWidth = 0.08f;
-            line.endWidth = 0.025f;
-            line.loop = true;
-            line.sortingOrder = 11;
-            line.startColor = color;
-            line.endColor = color;
-            Shader shader = Shader.Find("Sprites/Default");
-            if (shader)
-            {
-                Material material = new Material(shader);
-                line.material = material;
-                // The material goes with the marker.
-                UnityEngine.Object.Destroy(material, duration);
-            }
-            // The ring is shifted 0.08 toward negative z, and sortingOrder 11 sets its draw order.
-            center.z -= 0.08f;
-            // 25 points spaced 14.4 degrees apart; loop joins the last point back to the first.
-            for (int i = 0; i < line.positionCount; i++)
-            {
-                float angle = i / (float)line.positionCount * Mathf.PI * 2f;
-                line.SetPosition(i, center + new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * radius);
-            }
-            // The marker removes itself after the given duration.
-            UnityEngine.Object.Destroy(marker, duration);
-        }
-
-        private static void ApplyDot(Player target, int casterId, MageElement element, float damagePerTick, float interval, float duration)
-        {
-            if (!target)
-            {
-                return;
-            }
-            // Adds the controller on any client that receives the impact. Ticks are dealt only
-            // where the target is owned.
-            MageStatusController controller = MageStatusController.For(target);
-            controller.ApplyDot(casterId, element, damagePerTick, interval, duration);
-        }
-
-        private static void ApplyStun(Player target, float duration)
-        {
-            // Stuns are applied only by the target's owning client.
-            if (!target || !target.data || !SkillTreeRuntime.IsLocallyOwned(target))
-            {
-                return;
-            }
-            StunHandler stunHandler = target.GetComponent<StunHandler>();
-            if (stunHandler)
-            {
-                stunHandler.AddStun(duration);
-            }
-        }
-
-        private static void Explode(Player caster, Vector2 point, float damage, float radius)
-        {
-            if (!PlayerManager.instance || PlayerManager.instance.players == null)
-            {
-                return;
-            }
-            foreach (Player player in PlayerManager.instance.players)
-            {
-                // The caster and the caster's team never take blast damage.
-                if (!player || !player.data || player.data.dead || player == caster
-                    || player.teamID == caster.teamID || !player.data.healthHandler)
-                {
-                    continue;
-                }
-                Vector2 offset = (Vector2)player.transform.position - point;
-                float distance = offset.magnitude;
-                if (distance > radius)
-                {
-                    continue;
-                }
-                // Falloff is linear, from full damage at the centre to 65% at the edge, then
-                // scaled by 0.55. Example: 100 damage, radius 1.65, a player 0.825 away gives
-                // falloff 0.825 and 100 × 0.55 × 0.825 ≈ 45.4 damage.
-                float falloff = 1f - 0.35f * Mathf.Clamp01(distance / radius);
-                float rescaledDamage = damage * 0.55f * falloff;
-                // A player exactly on the impact point has no direction, so up is used to avoid
-                // dividing by zero. The length of the vector carries the damage.
-                Vector2 direction = distance > 0.001f ? offset / distance : Vector2.up;
-                player.data.healthHandler.CallTakeDamage(direction * rescaledDamage, point, null, caster, true);
-            }
-        }
+        private static string LanguageButtonLabel => "LANGUAGE: " + Localization.SelectedLanguage.DisplayName;
+        private static string LanguageOptionLabel(Localization.LanguageOption option) => (string.Equals(option.Code, Localization.LanguageCode, StringComparison.OrdinalIgnoreCase) ? "[X] " : "[ ] ") + option.DisplayName;
+        private static string PointsLabel(int points) => "POINTS PER SHOP: " + points;
+        private static string NetworkNoteLabel => "THE LOBBY HOST SETS SHOP POINTS";
     }
 }
