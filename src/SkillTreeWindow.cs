@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -150,7 +152,7 @@ namespace Calvario.RoundsRpgMod
             // fit is exactly 1 at the default 920×780 window (graph 884×570). It only shrinks the
             // graph on smaller windows and never enlarges it.
             float fit = GeneralFitScale(graph);
-            float nodeScale = fit * 0.88f;
+            float nodeScale = GeneralNodeScale(graph);
             float spacingX = fit;
             float spacingY = fit * 0.9f;
             GUI.BeginGroup(graph);
@@ -213,18 +215,18 @@ namespace Calvario.RoundsRpgMod
         private static void DrawConnection(Vector2 start, Vector2 end, Color color)
         {
             if (_graphClipActive && !ClipLineToGraph(ref start, ref end)) return;
-            Vector2 vector = end - start;
+            Vector2 delta = end - start;
             // Segments shorter than 1 px (squared length under 1) are skipped. This also covers
             // segments clipped down to a point, where the angle would be meaningless.
-            if (vector.sqrMagnitude < 1f) return;
+            if (delta.sqrMagnitude < 1f) return;
             Matrix4x4 previousMatrix = GUI.matrix;
             Color previousColor = GUI.color;
             GUI.color = new Color(color.r, color.g, color.b, 0.32f);
             // The line is a 3 px strip laid along +x from start and rotated about start to point
             // at end. The matrix and colour are restored afterwards so later controls are
             // unaffected.
-            GUIUtility.RotateAroundPivot(Mathf.Atan2(vector.y, vector.x) * Mathf.Rad2Deg, start);
-            GUI.DrawTexture(new Rect(start.x, start.y - 1.5f, vector.magnitude, 3f), _whiteTexture);
+            GUIUtility.RotateAroundPivot(Mathf.Atan2(delta.y, delta.x) * Mathf.Rad2Deg, start);
+            GUI.DrawTexture(new Rect(start.x, start.y - 1.5f, delta.magnitude, 3f), _whiteTexture);
             GUI.matrix = previousMatrix;
             GUI.color = previousColor;
         }
@@ -252,10 +254,8 @@ namespace Calvario.RoundsRpgMod
             const float margin = 2f;
             float left = _graphClipRect.xMin + margin;
             float right = _graphClipRect.xMax - margin;
-            // bottom and top hold yMin and yMax. In IMGUI y grows downward, so "bottom" is the
-            // upper edge. The tests only need the pair to bound y.
-            float bottom = _graphClipRect.yMin + margin;
-            float top = _graphClipRect.yMax - margin;
+            float top = _graphClipRect.yMin + margin;
+            float bottom = _graphClipRect.yMax - margin;
             Vector2 delta = end - start;
             float entering = 0f;
             float leaving = 1f;
@@ -265,8 +265,8 @@ namespace Calvario.RoundsRpgMod
             // 2.
             if (!ClipTest(-delta.x, start.x - left, ref entering, ref leaving)) return false;
             if (!ClipTest(delta.x, right - start.x, ref entering, ref leaving)) return false;
-            if (!ClipTest(-delta.y, start.y - bottom, ref entering, ref leaving)) return false;
-            if (!ClipTest(delta.y, top - start.y, ref entering, ref leaving)) return false;
+            if (!ClipTest(-delta.y, start.y - top, ref entering, ref leaving)) return false;
+            if (!ClipTest(delta.y, bottom - start.y, ref entering, ref leaving)) return false;
             // Both ends are computed from the unclipped start. Writing start first and then
             // deriving end from it would shift end.
             Vector2 originalStart = start;
@@ -408,7 +408,7 @@ namespace Calvario.RoundsRpgMod
             Event e = Event.current;
             // GetControlID must run on every event in the same order, or IMGUI hands out different
             // ids between the Layout and mouse passes. graphId is only the hint.
-            int control = GUIUtility.GetControlID(graphId, FocusType.Passive);
+            int controlId = GUIUtility.GetControlID(graphId, FocusType.Passive);
             // A press on empty graph space starts panning at once and is consumed here, before any
             // node control sees it. A press on a node is left alone so DrawDiamond can take
             // hotControl. Panning only takes over if the mouse then travels 5 px.
@@ -417,13 +417,13 @@ namespace Calvario.RoundsRpgMod
                 _panCandidate = true;
                 _isPanning = false;
                 _panGraphId = graphId;
-                _panControlId = control;
+                _panControlId = controlId;
                 _panPressPosition = e.mousePosition;
                 _panStartOffset = offset;
                 if (!IsOverGraphNode(graph, graphId, e.mousePosition))
                 {
                     _isPanning = true;
-                    GUIUtility.hotControl = control;
+                    GUIUtility.hotControl = controlId;
                     GUIUtility.keyboardControl = 0;
                     e.Use();
                 }
@@ -798,7 +798,7 @@ namespace Calvario.RoundsRpgMod
                 case UpgradeEffect.MobilitySpeed: return Localization.Text("Сейчас: скорость передвижения ", "Current: movement speed ") + SignedPercent(CompoundBonus(1.05f, level));
                 case UpgradeEffect.Guard: return Localization.Text("Сейчас: перезарядка блока быстрее ", "Current: block cooldown reduced by ") + SignedPercent(FasterBonus(0.92f, level));
                 case UpgradeEffect.DefenseBlock: return Localization.Text("Сейчас: перезарядка щита короче ", "Current: shield cooldown reduced by ") + SignedPercent(1f - Mathf.Pow(0.95f, level));
-                case UpgradeEffect.DefenseBlockDuration: return Localization.Text("Сейчас: действие щита длится дольше на ", "Current: shield action duration increased by ") + Number(level * 0.1f) + Localization.Text(" с", " s");
+                case UpgradeEffect.DefenseBlockDuration: return Localization.Text("Сейчас: действие щита длится дольше на ", "Current: shield action duration increased by ") + Number(level * SkillTreeRuntime.ShieldDurationPerLevel) + Localization.Text(" с", " s");
                 case UpgradeEffect.DefenseBlockHealth: return Localization.Text("Сейчас: перезарядка щита короче ", "Current: shield cooldown reduced by ") + SignedPercent(1f - Mathf.Pow(0.975f, level)) + Localization.Text(", здоровье ", ", max health ") + SignedPercent(CompoundBonus(1.05f, level));
                 case UpgradeEffect.DefenseEvasion: return Localization.Text("Сейчас: шанс уклонения ", "Current: dodge chance ") + Number(level * 2f) + "%";
                 case UpgradeEffect.DefenseEvasionResistance: return Localization.Text("Сейчас: уклонение +", "Current: dodge chance +") + Number(level) + Localization.Text("%, получаемый урон −", "%, damage received −") + Number(level * 4f) + "%";
@@ -841,7 +841,7 @@ namespace Calvario.RoundsRpgMod
                 case UpgradeEffect.WarriorMovement: return Localization.Text("Сейчас: скорость передвижения ", "Current: movement speed ") + SignedPercent(CompoundBonus(1.05f, level));
                 case UpgradeEffect.WarriorSwordSize: return Localization.Text("Сейчас: длина и радиус меча увеличены на ", "Current: sword length and hitbox radius increased by ") + SignedPercent(CompoundBonus(node.Id == "warrior_heavy_size" ? 1.1f : 1.05f, level));
                 case UpgradeEffect.WarriorRotationSpeed: return Localization.Text("Сейчас: скорость следования меча за мышью ", "Current: sword mouse-follow speed ") + SignedPercent(CompoundBonus(1.1f, level));
-                case UpgradeEffect.WarriorSubclass: return progressWarriorSubclassText(node, level);
+                case UpgradeEffect.WarriorSubclass: return CurrentSubclassText(node, level);
                 case UpgradeEffect.WarriorLunge: return Localization.Text("Сейчас: выпаду +65% дальности и +25% урона", "Current: thrust gains +65% reach and +25% damage");
                 case UpgradeEffect.WarriorSlow: return Localization.Text("Сейчас: попадания замедляют цель", "Current: hits slow the target");
                 case UpgradeEffect.WarriorDash: return Localization.Text("Сейчас: блок выполняет рывок", "Current: blocking triggers a dash");
@@ -889,7 +889,7 @@ namespace Calvario.RoundsRpgMod
             // "0.#" keeps at most one decimal, e.g. 18.147 becomes "18.1". English text always
             // uses a dot. Russian text uses the current culture's separator, which depends on the
             // machine rather than on the language setting.
-            return value.ToString("0.#", Localization.IsEnglish ? System.Globalization.CultureInfo.InvariantCulture : System.Globalization.CultureInfo.CurrentCulture);
+            return value.ToString("0.#", Localization.IsEnglish ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture);
         }
 
         private static bool IsUnlocked(PlayerProgress progress, UpgradeNode node)
@@ -908,14 +908,14 @@ namespace Calvario.RoundsRpgMod
         /// </summary>
         private static string PrerequisiteSummary(UpgradeNode node, PlayerClass playerClass)
         {
-            System.Collections.Generic.List<string> values = new System.Collections.Generic.List<string>();
+            List<string> values = new List<string>();
             AddPrerequisiteSummary(values, node, playerClass, node.PrerequisiteId, node.PrerequisiteLevel);
             AddPrerequisiteSummary(values, node, playerClass, node.SecondaryPrerequisiteId, node.SecondaryPrerequisiteLevel);
             AddPrerequisiteSummary(values, node, playerClass, node.ThirdPrerequisiteId, node.ThirdPrerequisiteLevel);
             return string.Join(" + ", values.ToArray());
         }
 
-        private static string progressWarriorSubclassText(UpgradeNode node, int level)
+        private static string CurrentSubclassText(UpgradeNode node, int level)
         {
             // A subclass node that has a level is the chosen branch.
             if (level > 0)
@@ -923,7 +923,7 @@ namespace Calvario.RoundsRpgMod
             return Localization.Text("Сейчас: подкласс не выбран", "Current: no subclass selected");
         }
 
-        private static void AddPrerequisiteSummary(System.Collections.Generic.List<string> values, UpgradeNode node, PlayerClass playerClass, string prerequisiteId, int prerequisiteLevel)
+        private static void AddPrerequisiteSummary(List<string> values, UpgradeNode node, PlayerClass playerClass, string prerequisiteId, int prerequisiteLevel)
         {
             if (prerequisiteId == null) return;
             UpgradeNode prerequisite = UpgradeCatalog.Find(node.Tree, playerClass, prerequisiteId);

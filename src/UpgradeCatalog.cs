@@ -149,8 +149,7 @@ namespace Calvario.RoundsRpgMod
                     // A lookup for an unknown class creates an empty list and stores it. A plain
                     // query therefore adds a dictionary entry, and any later RegisterNode for that
                     // class fills the same list the caller already holds.
-                    List<UpgradeNode> extension;
-                    if (!ExtensionClassNodes.TryGetValue(playerClass, out extension))
+                    if (!ExtensionClassNodes.TryGetValue(playerClass, out List<UpgradeNode> extension))
                     {
                         extension = new List<UpgradeNode>();
                         ExtensionClassNodes[playerClass] = extension;
@@ -216,8 +215,7 @@ namespace Calvario.RoundsRpgMod
                 default:
                     // Creates and stores the list on first use, so a node registered before any
                     // lookup is still found later by ForClass.
-                    List<UpgradeNode> extension;
-                    if (!ExtensionClassNodes.TryGetValue(playerClass, out extension))
+                    if (!ExtensionClassNodes.TryGetValue(playerClass, out List<UpgradeNode> extension))
                     {
                         extension = new List<UpgradeNode>();
                         ExtensionClassNodes[playerClass] = extension;
