@@ -19,7 +19,7 @@ namespace Calvario.RoundsRpgMod
         }
 
         private static readonly ConditionalWeakTable<object, PickPhase> Phases = new ConditionalWeakTable<object, PickPhase>();
-        private static readonly FieldInfo NativePickerType = AccessTools.Field(typeof(CardChoice), "pickerType");
+        private static readonly FieldInfo PickerTypeField = AccessTools.Field(typeof(CardChoice), "pickerType");
         private static int _nextId, _lastOpenedId, _matchGeneration;
         internal static int ActiveId { get; private set; }
 
@@ -35,7 +35,7 @@ namespace Calvario.RoundsRpgMod
             PickPhase phase = Phases.GetValue(iterator, _ => new PickPhase());
             card.pickrID = picker;
             card.picks = picks;
-            NativePickerType?.SetValue(card, pickerType);
+            PickerTypeField?.SetValue(card, pickerType);
             HideNativePicker();
             if (phase.Started) yield break;
             roster = roster ?? phase.Roster;

@@ -25,11 +25,11 @@ namespace Calvario.RoundsRpgMod
         {
             foreach (var target in new[]
             {
-                (Type: "GM_ArmsRace",          Outer: new[] { typeof(int), typeof(int) }),
-                (Type: "RWF.GameModes.RWFGameMode", Outer: new[] { typeof(int[]) }),
+                (TypeName: "GM_ArmsRace",          RoundTransitionParameters: new[] { typeof(int), typeof(int) }),
+                (TypeName: "RWF.GameModes.RWFGameMode", RoundTransitionParameters: new[] { typeof(int[]) }),
             })
             {
-                Type type = AccessTools.TypeByName(target.Type);
+                Type type = AccessTools.TypeByName(target.TypeName);
                 if (type == null)
                     continue;
 
@@ -37,8 +37,8 @@ namespace Calvario.RoundsRpgMod
                 // вложенных классов, поэтому патчим именно MoveNext.
                 foreach (MethodInfo outer in new[]
                 {
-                    AccessTools.DeclaredMethod(type, "DoStartGame", System.Type.EmptyTypes),
-                    AccessTools.DeclaredMethod(type, "RoundTransition", target.Outer),
+                    AccessTools.DeclaredMethod(type, "DoStartGame", Type.EmptyTypes),
+                    AccessTools.DeclaredMethod(type, "RoundTransition", target.RoundTransitionParameters),
                 })
                 {
                     MethodInfo method = outer == null ? null : AccessTools.EnumeratorMoveNext(outer);
@@ -60,14 +60,14 @@ namespace Calvario.RoundsRpgMod
             Type stateMachine = __originalMethod.DeclaringType;
             // MoveNext belongs to an enumerator class nested inside the game mode, so the outer
             // declaring type tells the two modes apart.
-            bool hasRwfOuterState = stateMachine.DeclaringType.FullName == "RWF.GameModes.RWFGameMode";
-            bool isRoundsTransition = stateMachine.Name.StartsWith("<RoundTransition>", StringComparison.Ordinal);
+            bool isRwfMode = stateMachine.DeclaringType.FullName == "RWF.GameModes.RWFGameMode";
+            bool isRoundTransition = stateMachine.Name.StartsWith("<RoundTransition>", StringComparison.Ordinal);
             // Only the Arms Race RoundTransition reads its player list from a state machine field.
             // Arms Race DoStartGame uses PlayerManager.instance.players instead.
-            FieldInfo playersField = !hasRwfOuterState && isRoundsTransition
+            FieldInfo playersField = !isRwfMode && isRoundTransition
                 ? AccessTools.Field(stateMachine, "<players>5__2")
                 : null;
-            FieldInfo winnersField = hasRwfOuterState && isRoundsTransition
+            FieldInfo winnersField = isRwfMode && isRoundTransition
                 ? AccessTools.Field(stateMachine, "winningTeamIDs")
                 : null;
             // RWF only: the result of GetPickOrder is copied out to CaptureRoster below.
@@ -78,8 +78,8 @@ namespace Calvario.RoundsRpgMod
             // If any anchor this mode needs is missing, the method is returned unchanged with a
             // warning, and the turn-based pick stays in place.
             if (pickIndex < 0 ||
-                (hasRwfOuterState && (orderIndex < 0 || (isRoundsTransition && winnersField == null))) ||
-                (!hasRwfOuterState && isRoundsTransition && playersField == null))
+                (isRwfMode && (orderIndex < 0 || (isRoundTransition && winnersField == null))) ||
+                (!isRwfMode && isRoundTransition && playersField == null))
             {
                 MainPlugin.PluginLogger?.LogWarning("Parallel shop could not recognize " + stateMachine.FullName);
                 return code;
@@ -88,12 +88,12 @@ namespace Calvario.RoundsRpgMod
             // Вызов CardChoice.DoPick заменяется: к уже подготовленным аргументам
             // добавляются state machine и список игроков, затем вызывается ParallelShop.Run.
             List<CodeInstruction> insertion = new List<CodeInstruction>();
-            if (hasRwfOuterState)
+            if (isRwfMode)
             {
                 // RWF passes no player list, because the roster comes from CaptureRoster instead.
                 insertion.Add(new CodeInstruction(OpCodes.Ldnull));
             }
-            else if (isRoundsTransition)
+            else if (isRoundTransition)
             {
                 insertion.Add(new CodeInstruction(OpCodes.Ldarg_0));
                 insertion.Add(new CodeInstruction(OpCodes.Ldfld, playersField));
@@ -113,7 +113,7 @@ namespace Calvario.RoundsRpgMod
             code[pickIndex].operand = null;
             code.InsertRange(pickIndex + 1, insertion);
 
-            if (!hasRwfOuterState)
+            if (!isRwfMode)
                 return code;
 
             // Dup leaves the original GetPickOrder result on the stack for its consumer.
@@ -125,9 +125,9 @@ namespace Calvario.RoundsRpgMod
                 new CodeInstruction(OpCodes.Ldarg_0),
             };
             // A second state machine load is needed for the ldfld of winningTeamIDs.
-            if (isRoundsTransition)
+            if (isRoundTransition)
                 capture.Add(new CodeInstruction(OpCodes.Ldarg_0));
-            capture.Add(isRoundsTransition
+            capture.Add(isRoundTransition
                 ? new CodeInstruction(OpCodes.Ldfld, winnersField)
                 : new CodeInstruction(OpCodes.Ldnull));
             capture.Add(new CodeInstruction(OpCodes.Call,
@@ -163,11 +163,11 @@ namespace Calvario.RoundsRpgMod
         /// </summary>
         private static bool Prefix(CardChoice __instance, object[] __args)
         {
-            int cards = (int)__args[0];
+            int picks = (int)__args[0];
             int pickerId = (int)__args[1];
             bool applyOnThisMachine = SkillTreeRuntime.IsLocalPicker(pickerId);
 
-            SkillTreeRuntime.BeginPick(__instance, pickerId, cards);
+            SkillTreeRuntime.BeginPick(__instance, pickerId, picks);
             if (applyOnThisMachine)
             {
                 int points = NetworkBridge.EffectivePointsPerShop;
@@ -177,7 +177,7 @@ namespace Calvario.RoundsRpgMod
                 // is not logged as an error.
                 if (bridge)
                 {
-                    bridge.BroadcastBeginPick(pickerId, cards);
+                    bridge.BroadcastBeginPick(pickerId, picks);
                     bridge.BroadcastPoints(pickerId, points);
                 }
                 else if (Photon.Pun.PhotonNetwork.InRoom)

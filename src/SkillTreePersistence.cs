@@ -74,15 +74,15 @@ namespace Calvario.RoundsRpgMod
 
             try
             {
-                Type rwfType = AccessTools.TypeByName("RWF.RoundEndHandler");
-                Type unboundType = AccessTools.TypeByName("UnboundLib.NetworkingManager");
-                if (rwfType == null || unboundType == null)
+                Type roundEndHandlerType = AccessTools.TypeByName("RWF.RoundEndHandler");
+                Type networkingManagerType = AccessTools.TypeByName("UnboundLib.NetworkingManager");
+                if (roundEndHandlerType == null || networkingManagerType == null)
                     throw new MissingMethodException("Не найдены обработчик RWF или Unbound NetworkingManager.");
 
                 MethodInfo rpcMethod = null;
                 // RPC is matched by exact parameter types (Type, string, object[]), since other
                 // overloads share the name.
-                MethodInfo[] methods = unboundType.GetMethods(BindingFlags.Public | BindingFlags.Static);
+                MethodInfo[] methods = networkingManagerType.GetMethods(BindingFlags.Public | BindingFlags.Static);
                 for (int index = 0; index < methods.Length; index++)
                 {
                     ParameterInfo[] parameters = methods[index].GetParameters();
@@ -101,7 +101,7 @@ namespace Calvario.RoundsRpgMod
                     throw new MissingMethodException("Не найдена совместимая перегрузка NetworkingManager.RPC.");
 
                 // Аргументы RPC: тип обработчика, имя RPC и пустой список параметров.
-                rpcMethod.Invoke(null, new object[] { rwfType, rpc, new object[0] });
+                rpcMethod.Invoke(null, new object[] { roundEndHandlerType, rpc, new object[0] });
                 // On success the original handler is skipped. Any failure above is logged and
                 // falls back to the original by returning true.
                 return false;

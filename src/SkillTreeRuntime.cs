@@ -167,19 +167,17 @@ namespace Calvario.RoundsRpgMod
         }
         internal static float GetMageDurationMultiplier(int playerId)
         {
-            PlayerProgress progress = GetProgress(playerId);
             // The fallback compounds 1.2 per level, so level 2 gives 1.44.
             return GetUpgradeMultiplier(
-                progress,
+                GetProgress(playerId),
                 UpgradeTree.Class,
                 "mage_duration",
                 level => Mathf.Pow(1.2f, level));
         }
         internal static float GetMageAreaMultiplier(int playerId)
         {
-            PlayerProgress progress = GetProgress(playerId);
             return GetUpgradeMultiplier(
-                progress,
+                GetProgress(playerId),
                 UpgradeTree.Class,
                 "mage_control",
                 level => Mathf.Pow(1.2f, level));
@@ -555,8 +553,8 @@ namespace Calvario.RoundsRpgMod
                     MultiplyGunDamage(player, 1.10f);
                     break;
                 case UpgradeEffect.DefenseBlock:
-                    Block blockNode = player.GetComponent<Block>();
-                    if (blockNode) blockNode.cdMultiplier *= 0.95f;
+                    Block block = player.GetComponent<Block>();
+                    if (block) block.cdMultiplier *= 0.95f;
                     break;
                 case UpgradeEffect.DefenseBlockHealth:
                     MultiplyMaxHealth(player, 1.05f);
@@ -574,9 +572,9 @@ namespace Calvario.RoundsRpgMod
                     }
                     break;
                 case UpgradeEffect.DefenseDamageOverTime:
-                    CharacterStatModifiers difficulty = player.GetComponent<CharacterStatModifiers>();
+                    CharacterStatModifiers stats = player.GetComponent<CharacterStatModifiers>();
                     // This sets a fixed value, so extra levels do not stack.
-                    if (difficulty) difficulty.secondsToTakeDamageOver = 4f;
+                    if (stats) stats.secondsToTakeDamageOver = 4f;
                     break;
                 case UpgradeEffect.DefenseAegis:
                     ExtraShieldChargeHook.Attach(player);
