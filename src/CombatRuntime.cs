@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using Photon.Pun;
@@ -345,8 +346,8 @@ namespace Calvario.RoundsRpgMod
     })]
     internal static class ScheduleDelayedDamagePatch
     {
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        private static IEnumerable<CodeInstruction> Transpiler(
+            IEnumerable<CodeInstruction> instructions)
         {
             var schedule = AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.TakeDamageOverTime));
             var replacement = AccessTools.Method(typeof(DelayedDamageRuntime), nameof(DelayedDamageRuntime.Schedule));
@@ -357,7 +358,7 @@ namespace Calvario.RoundsRpgMod
                 // target is no longer an instance method.
                 if (instruction.Calls(schedule))
                 {
-                    instruction.opcode = System.Reflection.Emit.OpCodes.Call;
+                    instruction.opcode = OpCodes.Call;
                     instruction.operand = replacement;
                 }
                 yield return instruction;
@@ -391,8 +392,8 @@ namespace Calvario.RoundsRpgMod
         /// Wraps every DoDamage call inside the damage-over-time coroutine so a captured routine
         /// can turn its final bool argument on.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(
-            System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        private static IEnumerable<CodeInstruction> Transpiler(
+            IEnumerable<CodeInstruction> instructions)
         {
             var applyDamage = AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.DoDamage));
             var ignoreBlock = AccessTools.Method(typeof(DelayedDamageRuntime), nameof(DelayedDamageRuntime.IgnoreBlock));
@@ -406,16 +407,16 @@ namespace Calvario.RoundsRpgMod
                 // The call's own opcode is kept and reused for the re-emitted call below. Reusing
                 // this instruction object for Ldarg_0 keeps any labels or blocks attached to it,
                 // so branches that targeted the call now land before the extra arguments.
-                var lethalFlag = instruction.opcode;
-                instruction.opcode = System.Reflection.Emit.OpCodes.Ldarg_0;
+                var callOpcode = instruction.opcode;
+                instruction.opcode = OpCodes.Ldarg_0;
                 instruction.operand = null;
                 // In an iterator's MoveNext, argument 0 is the same object the iterator method
                 // returned, which is the key that Capture stored.
                 yield return instruction; // the DamageOverTime coroutine state machine
                 // Consumes the bool on top of the stack plus the routine and pushes a bool back.
                 // This relies on the last argument pushed before DoDamage being a bool.
-                yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call, ignoreBlock);
-                yield return new CodeInstruction(lethalFlag, applyDamage);
+                yield return new CodeInstruction(OpCodes.Call, ignoreBlock);
+                yield return new CodeInstruction(callOpcode, applyDamage);
             }
         }
     }

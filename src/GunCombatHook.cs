@@ -22,12 +22,12 @@ namespace Calvario.RoundsRpgMod
                 return;
             }
 
-            var existing = gun!.GetComponent<GunCombatHook>();
-            if (!existing)
+            var hook = gun.GetComponent<GunCombatHook>();
+            if (!hook)
             {
-                existing = gun.gameObject.AddComponent<GunCombatHook>();
+                hook = gun.gameObject.AddComponent<GunCombatHook>();
             }
-            existing.Bind(gun);
+            hook.Bind(gun);
         }
 
         private void Bind(Gun gun)

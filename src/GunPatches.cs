@@ -1,6 +1,4 @@
 using HarmonyLib;
-using System;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Calvario.RoundsRpgMod
@@ -20,8 +18,7 @@ namespace Calvario.RoundsRpgMod
             if (!__instance || !__instance.player)
                 return;
 
-            PlayerProgress progress = SkillTreeRuntime.GetProgress(__instance.player.playerID);
-            if (progress.SelectedClass != PlayerClass.Warrior)
+            if (SkillTreeRuntime.GetProgress(__instance.player.playerID).SelectedClass != PlayerClass.Warrior)
                 return;
 
             // Negative products are clamped to 0. Example: gun damage 0.5 with __2 = 1 gives a 7.5

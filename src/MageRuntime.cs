@@ -159,7 +159,7 @@ namespace Calvario.RoundsRpgMod
 
         internal void ApplyDot(int casterId, MageElement element, float damagePerTick, float interval, float duration)
         {
-            float now = UnityEngine.Time.time;
+            float now = Time.time;
             foreach (DotEffect existing in _effects)
             {
                 // Keeps one entry per caster and element. Reapplying keeps the strongest damage,
@@ -205,7 +205,7 @@ namespace Calvario.RoundsRpgMod
                 DotEffect effect = _effects[i];
                 // Expiry is checked before the dead check, so effects still run out while the
                 // target is dead. A live target first takes the ticks still due before expiry.
-                if (UnityEngine.Time.time >= effect.Expires && (effect.NextTick >= effect.Expires || _target.data.dead || !_target.data.healthHandler))
+                if (Time.time >= effect.Expires && (effect.NextTick >= effect.Expires || _target.data.dead || !_target.data.healthHandler))
                 {
                     _effects.RemoveAt(i);
                     continue;
@@ -216,7 +216,7 @@ namespace Calvario.RoundsRpgMod
                 }
                 // Catches up on every tick missed since the last frame, so a long frame still
                 // deals the full count. A tick due at or after Expires is never dealt.
-                while (UnityEngine.Time.time >= effect.NextTick && effect.NextTick < effect.Expires)
+                while (Time.time >= effect.NextTick && effect.NextTick < effect.Expires)
                 {
                     Player caster = SkillTreeRuntime.FindPlayer(effect.CasterId);
                     // The damage vector points up and its length is the tick amount. The caster is
@@ -255,26 +255,26 @@ namespace Calvario.RoundsRpgMod
             controller._radius = radius;
             // The first tick comes 0.35 s after landing, then one every 0.6 s, each for 16% of the
             // hit. Over 3.2 s that is five ticks (0.35 s to 2.75 s), 80% of the hit.
-            controller._nextTick = UnityEngine.Time.time + 0.35f;
-            controller._expires = UnityEngine.Time.time + duration;
+            controller._nextTick = Time.time + 0.35f;
+            controller._expires = Time.time + duration;
             MageRuntime.DrawAreaMarker(cloud.transform.position, radius,
                 new Color(0.45f, 1f, 0.24f, 0.4f), duration);
         }
 
         private void Update()
         {
-            if (UnityEngine.Time.time >= _expires)
+            if (Time.time >= _expires)
             {
                 Destroy(gameObject);
                 return;
             }
-            if (UnityEngine.Time.time < _nextTick)
+            if (Time.time < _nextTick)
             {
                 return;
             }
             // The next tick is timed from now, not from the previous tick. A late frame therefore
             // delays all later ticks rather than catching up.
-            _nextTick = UnityEngine.Time.time + 0.6f;
+            _nextTick = Time.time + 0.6f;
             Player caster = SkillTreeRuntime.FindPlayer(_casterId);
             // If the caster can't be found, the cloud keeps its marker but deals no damage until
             // it expires.
@@ -489,8 +489,7 @@ namespace Calvario.RoundsRpgMod
             }
             // Adds the controller on any client that receives the impact. Ticks are dealt only
             // where the target is owned.
-            MageStatusController controller = MageStatusController.For(target);
-            controller.ApplyDot(casterId, element, damagePerTick, interval, duration);
+            MageStatusController.For(target).ApplyDot(casterId, element, damagePerTick, interval, duration);
         }
 
         private static void ApplyStun(Player target, float duration)

@@ -20,8 +20,8 @@ namespace Calvario.RoundsRpgMod
             // totalSpreadDegrees spans the first to the last projectile. Example: count 5 over 40°
             // gives offsets −2..2, divided by 4 and scaled, so −20°, −10°, 0°, 10°, 20°. A single
             // projectile gets 0°.
-            float center = index - (count - 1) * 0.5f;
-            _angle = count > 1 ? center / (count - 1) * totalSpreadDegrees : 0f;
+            float offset = index - (count - 1) * 0.5f;
+            _angle = count > 1 ? offset / (count - 1) * totalSpreadDegrees : 0f;
             TryApplySpread();
         }
 

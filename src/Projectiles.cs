@@ -121,7 +121,7 @@ namespace Calvario.RoundsRpgMod
             }
 
             Player best = null;
-            float bestDistance = float.MaxValue;
+            float bestSqrDistance = float.MaxValue;
             for (int i = 0; i < players.Count; i++)
             {
                 Player player = players[i];
@@ -132,10 +132,10 @@ namespace Calvario.RoundsRpgMod
                 }
 
                 // Squared distance is enough for picking the nearest.
-                float distance = ((Vector2)player.transform.position - (Vector2)transform.position).sqrMagnitude;
-                if (distance < bestDistance)
+                float sqrDistance = ((Vector2)player.transform.position - (Vector2)transform.position).sqrMagnitude;
+                if (sqrDistance < bestSqrDistance)
                 {
-                    bestDistance = distance;
+                    bestSqrDistance = sqrDistance;
                     best = player;
                 }
             }

@@ -202,10 +202,10 @@ namespace Calvario.RoundsRpgMod
 
                 // Without a CircleCollider2D, the target is treated as a 0.45 radius circle at its
                 // transform.
-                var body = target.GetComponent<CircleCollider2D>();
-                var targetCenter = body ? body.transform.TransformPoint(body.offset) : target.transform.position;
-                var targetRadius = body
-                    ? body.radius * Mathf.Max(Mathf.Abs(body.transform.lossyScale.x), Mathf.Abs(body.transform.lossyScale.y))
+                var collider = target.GetComponent<CircleCollider2D>();
+                var targetCenter = collider ? collider.transform.TransformPoint(collider.offset) : target.transform.position;
+                var targetRadius = collider
+                    ? collider.radius * Mathf.Max(Mathf.Abs(collider.transform.lossyScale.x), Mathf.Abs(collider.transform.lossyScale.y))
                     : 0.45f;
                 var nearestPoint = ClosestPointOnSegment(bladeStart, bladeEnd, targetCenter);
                 var touchDistance = targetRadius + bladeRadius;

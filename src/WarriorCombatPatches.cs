@@ -75,8 +75,7 @@ namespace Calvario.RoundsRpgMod
             if (!player)
                 return;
 
-            float baseShieldActionTime = 0.3f;
-            float shieldActionTime = baseShieldActionTime + SkillTreeRuntime.GetShieldActionExtension(player.playerID);
+            float shieldActionTime = 0.3f + SkillTreeRuntime.GetShieldActionExtension(player.playerID);
             // A negative sinceBlock never counts as inside the window.
             if (__instance.sinceBlock >= 0f && __instance.sinceBlock < shieldActionTime)
                 __result = true;

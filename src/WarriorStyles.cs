@@ -47,8 +47,8 @@ namespace Calvario.RoundsRpgMod
         internal static SwordStyleInfo Get(WarriorSwordStyle style)
         {
             int index = (int)style;
-            // An out-of-range style falls back to the standard sword at index 1.
-            return index >= 0 && index < All.Length ? All[index] : All[1];
+            // An out-of-range style falls back to the standard sword.
+            return index >= 0 && index < All.Length ? All[index] : All[(int)WarriorSwordStyle.Balanced];
         }
     }
 }
