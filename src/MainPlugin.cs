@@ -1,10 +1,15 @@
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using UnboundLib;
+using UnboundLib.Utils.UI;
 
 namespace Calvario.RoundsRpgMod
 {
@@ -19,7 +24,7 @@ namespace Calvario.RoundsRpgMod
         public const string Version = "0.6.12";
 
         internal static MainPlugin Instance { get; private set; }
-        internal static BepInEx.Logging.ManualLogSource PluginLogger { get; private set; }
+        internal static ManualLogSource PluginLogger { get; private set; }
         internal static ConfigEntry<int> PointsPerCardChoice { get; private set; }
         internal static ConfigEntry<string> InterfaceLanguage { get; private set; }
 
@@ -82,52 +87,51 @@ namespace Calvario.RoundsRpgMod
         private sealed class LanguageRow
         {
             internal Localization.LanguageOption Option;
-            internal TMPro.TextMeshProUGUI Label;
+            internal TextMeshProUGUI Label;
         }
 
         internal static void Build(GameObject parent)
         {
             if (!parent) return;
-            TMPro.TextMeshProUGUI title = null;
-            TMPro.TextMeshProUGUI languageMenuLabel = null;
-            TMPro.TextMeshProUGUI pointsLabel = null;
-            TMPro.TextMeshProUGUI networkNoteLabel = null;
-            var languageRows = new System.Collections.Generic.List<LanguageRow>();
-            UnboundLib.Utils.UI.MenuHandler.CreateText("SKILL TREE RPG OPTIONS", parent, out title);
-            GameObject languageMenu = UnboundLib.Utils.UI.MenuHandler.CreateMenu(LanguageButtonLabel, () =>
+            TextMeshProUGUI title = null;
+            TextMeshProUGUI languageMenuLabel = null;
+            TextMeshProUGUI pointsLabel = null;
+            TextMeshProUGUI networkNoteLabel = null;
+            var languageRows = new List<LanguageRow>();
+            MenuHandler.CreateText("SKILL TREE RPG OPTIONS", parent, out title);
+            GameObject languageMenu = MenuHandler.CreateMenu(LanguageButtonLabel, () =>
             {
             }, parent, out GameObject languageMenuBody);
-            if (languageMenuBody) languageMenuLabel = languageMenuBody.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            if (languageMenuBody) languageMenuLabel = languageMenuBody.GetComponentInChildren<TextMeshProUGUI>();
             foreach (var language in Localization.Languages)
             {
-                Localization.LanguageOption selectedLanguage = language;
-                GameObject option = UnboundLib.Utils.UI.MenuHandler.CreateButton(LanguageOptionLabel(selectedLanguage), languageMenu, () =>
+                GameObject option = MenuHandler.CreateButton(LanguageOptionLabel(language), languageMenu, () =>
                 {
-                    Localization.SetLanguage(selectedLanguage.Code);
+                    Localization.SetLanguage(language.Code);
                     if (title) title.text = "SKILL TREE RPG OPTIONS";
                     if (languageMenuLabel) languageMenuLabel.text = LanguageButtonLabel;
                     if (pointsLabel) pointsLabel.text = PointsLabel(NetworkBridge.EffectivePointsPerShop);
                     if (networkNoteLabel) networkNoteLabel.text = NetworkNoteLabel;
                     foreach (LanguageRow row in languageRows) if (row.Label) row.Label.text = LanguageOptionLabel(row.Option);
                 });
-                languageRows.Add(new LanguageRow { Option = selectedLanguage, Label = option ? option.GetComponentInChildren<TMPro.TextMeshProUGUI>() : null });
+                languageRows.Add(new LanguageRow { Option = language, Label = option ? option.GetComponentInChildren<TextMeshProUGUI>() : null });
             }
-            int point = NetworkBridge.EffectivePointsPerShop;
+            int points = NetworkBridge.EffectivePointsPerShop;
             bool hostLocked = NetworkBridge.IsShopPointSettingHostLocked;
             bool initializingSlider = true;
-            GameObject slider = UnboundLib.Utils.UI.MenuHandler.CreateSlider(PointsLabel(point), parent, 42, 0f, 20f, point, value =>
+            GameObject slider = MenuHandler.CreateSlider(PointsLabel(points), parent, 42, 0f, 20f, points, value =>
             {
                 if (initializingSlider || NetworkBridge.IsShopPointSettingHostLocked) return;
-                int selectedPoint = Mathf.Clamp(Mathf.RoundToInt(value), 0, 20);
-                MainPlugin.PointsPerCardChoice.Value = selectedPoint;
+                int selectedPoints = Mathf.Clamp(Mathf.RoundToInt(value), 0, 20);
+                MainPlugin.PointsPerCardChoice.Value = selectedPoints;
                 MainPlugin.Instance.Config.Save();
-                NetworkBridge.PublishHostShopPoints(selectedPoint);
-                if (pointsLabel) pointsLabel.text = PointsLabel(selectedPoint);
-            }, out UnityEngine.UI.Slider settingSlider);
+                NetworkBridge.PublishHostShopPoints(selectedPoints);
+                if (pointsLabel) pointsLabel.text = PointsLabel(selectedPoints);
+            }, out Slider settingSlider);
             initializingSlider = false;
-            if (slider) pointsLabel = slider.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            if (slider) pointsLabel = slider.GetComponentInChildren<TextMeshProUGUI>();
             if (settingSlider) settingSlider.interactable = !hostLocked;
-            UnboundLib.Utils.UI.MenuHandler.CreateText(NetworkNoteLabel, parent, out networkNoteLabel);
+            MenuHandler.CreateText(NetworkNoteLabel, parent, out networkNoteLabel);
         }
 
         private static string LanguageButtonLabel => "LANGUAGE: " + Localization.SelectedLanguage.DisplayName;

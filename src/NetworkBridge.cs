@@ -2,7 +2,6 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using System;
-using System.Linq;
 using UnityEngine;
 
 namespace Calvario.RoundsRpgMod
@@ -10,7 +9,7 @@ namespace Calvario.RoundsRpgMod
     internal sealed class NetworkBridge : MonoBehaviour
     {
         private const string ShopPointsProperty = "com.calvario.roundsrpg.shopPoints";
-        private static string _initializingShopPointsRoom;
+        private static string _publishedShopPointsRoom;
         private static float _lastShopPointsPublishAttempt;
 
         private PhotonView _view;
@@ -29,9 +28,8 @@ namespace Calvario.RoundsRpgMod
         {
             get
             {
-                int roomValue;
-                if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient && TryGetRoomShopPoints(out roomValue)) return roomValue;
-                return Mathf.Clamp(MainPlugin.PointsPerCardChoice != null ? MainPlugin.PointsPerCardChoice.Value : 3, 0, 20);
+                if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient && TryGetRoomShopPoints(out int roomValue)) return roomValue;
+                return EffectiveLocalShopPoints;
             }
         }
 
@@ -41,7 +39,7 @@ namespace Calvario.RoundsRpgMod
         {
             if (!PhotonNetwork.InRoom)
             {
-                _initializingShopPointsRoom = null;
+                _publishedShopPointsRoom = null;
                 return;
             }
             if (!PhotonNetwork.IsMasterClient || PhotonNetwork.CurrentRoom == null) return;
@@ -50,12 +48,12 @@ namespace Calvario.RoundsRpgMod
                 Hashtable properties = PhotonNetwork.CurrentRoom.CustomProperties;
                 if (properties != null && properties.ContainsKey(ShopPointsProperty))
                 {
-                    _initializingShopPointsRoom = PhotonNetwork.CurrentRoom.Name;
+                    _publishedShopPointsRoom = PhotonNetwork.CurrentRoom.Name;
                     return;
                 }
-                string currentRoom = PhotonNetwork.CurrentRoom.Name;
-                if (_initializingShopPointsRoom == currentRoom && Time.unscaledTime - _lastShopPointsPublishAttempt < 1f) return;
-                _initializingShopPointsRoom = currentRoom;
+                string currentRoomName = PhotonNetwork.CurrentRoom.Name;
+                if (_publishedShopPointsRoom == currentRoomName && Time.unscaledTime - _lastShopPointsPublishAttempt < 1f) return;
+                _publishedShopPointsRoom = currentRoomName;
                 _lastShopPointsPublishAttempt = Time.unscaledTime;
                 PublishHostShopPoints(EffectiveLocalShopPoints);
             }

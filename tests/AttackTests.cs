@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Issue 5: projectiles (job 11), warrior (13), shooter (14), mage (15) and the parasite infection (10).</summary>
+    /// <summary>Projectiles, the warrior, shooter and mage attacks, and the parasite infection.</summary>
     public class AttackTests
     {
         private static Player P(int id) => TestHost.Player(id);
